@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using WELVORO.Windows.Native;
+using WELVORO.Windows.Runtime;
+using WELVORO.Windows.Services;
+using WELVORO.Windows.UI;
+using WELVORO.Windows.Updates;
+using WELVORO.Windows.Web;
+
+namespace WELVORO.Windows;
+
+public partial class App : Application
+{
+    private FileStream _instanceLock;
+    private AppRuntime _runtime;
+    private UI.MainWindow _main;
+    private TrayIcon _tray;
+    private HotKeyService _keys;
+    private SingleInstanceChannel _activations;
+    private DispatcherTimer _updateTimer;
+    private bool _exitRequested;
+    private ClientStartupStatistics _startupStatistics;
+
+    internal WebViewRuntimeCheckResult StartupWebViewCheck { get; private set; }
+
+    private async Task StartUpdateChecks()
+    {
+        await _runtime.EnableUpdates(() =>
+        {
+            // The callback may fire off the UI thread; exit is marshalled to the dispatcher and
+            // bypasses the pending-update guard via updatePrepared.
+            Dispatcher.BeginInvoke(new Action(() => RequestExit(true)));
+        });
+        // Enabling updates can already trigger an exit; starting the timer then would keep
+        // checking during shutdown.
+        if (_exitRequested)
+        {
+            return;
+        }
+
+        ClientUpdateCoordinator updates = _runtime.Updates;
+        if (updates == null)
+        {
+            return;
+        }
+
+        updates.AutomaticUpdateAvailable += OfferUpdate;
+        _updateTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMinutes(1) };
+        _updateTimer.Tick += (_, _) => updates.CheckDue();
+        SystemEvents.PowerModeChanged += OnPowerModeChanged;
+        _updateTimer.Start();
+        // Checks once immediately so the first check does not wait a full minute.
+        updates.CheckDue();
+    }
+
+    private void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
+    {
+        if (e.Mode == PowerModes.Resume)
+        {
+            Dispatcher.BeginInvoke(new Action(() => _runtime?.Updates?.CheckDue()));
+        }
+    }
+
+    private void OfferUpdate(UpdateOffer offer)
+    {
+        Dispatcher.BeginInvoke(new Action(async () =>
+        {
+            ClientUpdateCoordinator updates = _runtime?.Updates;
+            // The offer is raised off the UI thread and queued; by the time it runs the target may
+            // have changed, so a stale offer is dropped.
+            if (updates == null || updates.Read().TargetVersion != offer.Version)
+            {
+                return;
+            }
+
+            bool accepted = AppDialog.Show(
+                "发现新版本 " + offer.Version + "。下载完成后将保存状态并重启客户端。选择稍后，本版本不再自动提醒，仍可在设置中手动检查。",
+                "发现新版本",
+                _main,
+                "下载更新",
+                "稍后");
+            // The dialog is modal, so the update state can change while the user decides; recheck
+            // before acting on the answer.
+            if (updates.Read().TargetVersion != offer.Version)
+            {
+                return;
+            }
+
+            if (accepted)
+            {
+                updates.Download();
+                await updates.PendingOperation;
+                if (updates.Read().State == "error")
+                {
+                    AppDialog.Show(updates.Read().Message, "更新未完成", _main, "知道了", null);
+                }
+            }
+            else
+            {
+                await updates.DismissAndWait();
+                if (updates.Read().State == "error")
+                {
+                    AppDialog.Show(updates.Read().Message, "更新偏好未保存", _main, "知道了", null);
+                }
+            }
+        }));
+    }
+
+    private async void HandleActivation(ActivationRequest request)
+    {
+        // Activations are ignored until the window and runtime exist, and while an update restart
+        // is pending.
+        if (_main == null || _runtime == null || _runtime.UpdateExitPending)
+        {
+            return;
+        }
+
+        string syncRequestId = DesktopLinks.SyncPositionRequestId(request.Link);
+        if (syncRequestId != null)
+        {
+            await _runtime.SyncPosition(syncRequestId);
+            if (DesktopLinks.ActivatesClient(request.Link))
+            {
+                await _runtime.ActivateFromWeb();
+            }
+            return;
+        }
+
+        // Start links are left to HandleDesktopLink without opening the window first; every other
+        // activation shows the window.
+        if (request.Link == null || !DesktopLinks.IsStart(request.Link))
+        {
+            _main.Open(false, false);
+        }
+
+        string link = request.Link;
+        if (link != null)
+        {
+            await _main.HandleDesktopLink(link);
+        }
+    }
+
+    private async void RequestExit(bool updatePrepared = false)
+    {
+        // Only the first request proceeds; an ordinary exit is refused while an update restart is
+        // pending.
+        if (_exitRequested || (!updatePrepared && (_runtime?.UpdateExitPending ?? false)))
+        {
+            return;
+        }
+
+        _exitRequested = true;
+        _updateTimer?.Stop();
+        try
+        {
+            if (_runtime != null)
+            {
+                await _runtime.PrepareForExit(updatePrepared);
+            }
+            Shutdown();
+        }
+        catch (Exception ex) when (AppRuntime.IsExpectedError(ex) || ex is OperationCanceledException)
+        {
+            // Saving failed, so the exit flag and timer are restored and the client keeps running.
+            _exitRequested = false;
+            _updateTimer?.Start();
+            AppDialog.Show("退出前未能保存当前设置，客户端已保留运行。请检查 State 写入权限后重试。", "如影随形背单词", null, "知道了", null);
+        }
+    }
+
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        base.OnSessionEnding(e);
+        // Another handler may have cancelled the session end; exit only begins when it was not.
+        if (!e.Cancel)
+        {
+            _runtime?.BeginExit();
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _updateTimer?.Stop();
+        // SystemEvents is static and would keep this handler alive after exit.
+        SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+        _keys?.Dispose();
+        _activations?.Dispose();
+        _tray?.Dispose();
+        _runtime?.Dispose();
+        _main?.Dispose();
+        _instanceLock?.Dispose();
+        base.OnExit(e);
+    }
+}

@@ -1,0 +1,91 @@
+using System.Buffers.Binary;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using WELVORO.Windows.Configuration;
+namespace WELVORO.Windows.Native;
+/// <summary>
+/// Zero arguments means a plain open and one argument must be a recognised link; anything else
+/// throws. IsValid repeats the check for requests that arrive over the pipe, where Parse never ran.
+/// </summary>
+internal sealed record ActivationRequest(string Action, string? Link)
+{ public static ActivationRequest Parse(string[] args) => args.Length == 0 ? new("open", null) : args.Length == 1 && IsValidLink(args[0]) ? new("link", args[0]) : throw new ArgumentException("桌面启动链接无效。"); public bool IsValid => Action == "open" && Link is null || Action == "link" && Link is not null && IsValidLink(Link); private static bool IsValidLink(string value) => value.Length <= 16384 && (Web.DesktopLinks.IsStart(value) || Web.DesktopLinks.AuthCode(value) is not null || Web.DesktopLinks.SyncPositionRequestId(value) is not null); }
+internal sealed class SingleInstanceChannel : IDisposable
+{
+    /// <summary>
+    /// The name hashes the upper-cased install root, with any trailing separator trimmed, together
+    /// with the user's SID. Each user and install gets its own channel, and a path differing only
+    /// in case or a trailing separator maps to the same one.
+    /// </summary>
+    private static readonly string Name = CreateName(); private static string CreateName() { using var user = System.Security.Principal.WindowsIdentity.GetCurrent(); return "RFWin-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{AppPaths.InstallRoot.TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant()}|{user.User!.Value}"))).Substring(0, 32); } private readonly Action<ActivationRequest> _receive; private readonly CancellationTokenSource _stop = new();
+    /// <summary>
+    /// Listening starts here and runs until Dispose.
+    /// </summary>
+    public SingleInstanceChannel(Action<ActivationRequest> receive) { _receive = receive; Listen(); }
+    /// <summary>
+    /// Only one pipe instance exists at a time. After a client connects it has 3 seconds to send a
+    /// little-endian length of 1 to 65536 bytes and then the body. A bad frame is dropped without a
+    /// reply, so the sender's read fails and it reports false. The byte 1 is written only after
+    /// _receive has run. Listed errors pause 100 ms before the pipe is recreated.
+    /// </summary>
+    private async Task Listen() { while (!_stop.IsCancellationRequested) { try { using var server = new System.IO.Pipes.NamedPipeServerStream(Name, System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly); await server.WaitForConnectionAsync(_stop.Token); using var deadline = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token); deadline.CancelAfter(TimeSpan.FromSeconds(3)); var size = new byte[sizeof(int)]; await server.ReadExactlyAsync(size, deadline.Token); var length = BinaryPrimitives.ReadInt32LittleEndian(size); if (length is <= 0 or > 64 * 1024) continue; var body = new byte[length]; await server.ReadExactlyAsync(body, deadline.Token); var request = System.Text.Json.JsonSerializer.Deserialize<ActivationRequest>(body); if (request?.IsValid != true) continue; _receive(request); await server.WriteAsync(new byte[] { 1 }, deadline.Token); } catch (Exception exception) when (exception is IOException or OperationCanceledException or System.Text.Json.JsonException or UnauthorizedAccessException) { if (!_stop.IsCancellationRequested) await Task.Delay(100); } } }
+    /// <summary>
+    /// Uses the same framing as Listen. One 4-second budget covers connect, write and reply, and
+    /// the result is true only when the listener answers 1.
+    /// </summary>
+    public static async Task<bool> Forward(ActivationRequest request) { if (!request.IsValid) return false; using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(4)); try { using var client = new System.IO.Pipes.NamedPipeClientStream(".", Name, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly); await client.ConnectAsync(deadline.Token); var body = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(request); var size = new byte[sizeof(int)]; BinaryPrimitives.WriteInt32LittleEndian(size, body.Length); await client.WriteAsync(size, deadline.Token); await client.WriteAsync(body, deadline.Token); await client.FlushAsync(deadline.Token); var reply = new byte[1]; await client.ReadExactlyAsync(reply, deadline.Token); return reply[0] == 1; } catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException) { return false; } }
+    public void Dispose() => _stop.Cancel();
+}
+internal static class Win32
+{
+    [StructLayout(LayoutKind.Sequential)] internal struct Point { public int X; public int Y; }
+    [StructLayout(LayoutKind.Sequential)] internal struct Rect { public int Left; public int Top; public int Right; public int Bottom; }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] internal struct MonitorInfo { public int Size; public Rect Monitor; public Rect Work; public uint Flags; }
+    /// <summary>
+    /// NoActivate keeps the window from taking focus, ToolWindow keeps it off the taskbar, and
+    /// Transparent lets mouse input pass through.
+    /// </summary>
+    internal const int GwlExStyle = -20; internal const long NoActivate = 0x08000000, ToolWindow = 0x00000080, Transparent = 0x00000020; internal const uint NoSize = 0x0001, NoZOrder = 0x0004, NoActivatePosition = 0x0010;
+    [DllImport("user32.dll", SetLastError = true)] internal static extern bool GetCursorPos(out Point point);
+    [DllImport("user32.dll")] internal static extern bool GetPhysicalCursorPos(out Point point);
+    [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int virtualKey); [DllImport("user32.dll", SetLastError = true)] private static extern bool GetWindowRect(nint window, out Rect rect); [DllImport("user32.dll", SetLastError = true)] private static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int cx, int cy, uint flags);
+    /// <summary>
+    /// Flag 2 picks the nearest monitor, so a point outside every screen still resolves.
+    /// </summary>
+    [DllImport("user32.dll")] internal static extern nint MonitorFromPoint(Point point, uint flags);
+    [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(nint monitor, ref MonitorInfo info);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW", SetLastError = true)] private static extern nint GetWindowLongPtr(nint window, int index); [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW", SetLastError = true)] private static extern nint SetWindowLongPtr(nint window, int index, nint value);
+    [DllImport("user32.dll")] internal static extern uint GetDpiForWindow(nint window);
+    [DllImport("shcore.dll")] private static extern int GetScaleFactorForMonitor(nint monitor, out int scale);
+    internal static Rect WorkArea(Point point) => ReadMonitor(point).Work;
+    internal static Rect BottomLeftTriggerArea(Point point, out int exitBuffer, out Rect monitorBounds) { var info = ReadMonitor(point); monitorBounds = info.Monitor; GetScaleFactorForMonitor(MonitorFromPoint(point, 2), out var scale); exitBuffer = CornerExitBuffer(scale); return BottomLeftTriggerArea(info, scale); }
+    /// <summary>
+    /// Right and Bottom are exclusive, hence the -1.
+    /// </summary>
+    internal static Point ConstrainToMonitor(Point point, Rect monitorBounds) => new() { X = Math.Clamp(point.X, monitorBounds.Left, monitorBounds.Right - 1), Y = Math.Clamp(point.Y, monitorBounds.Top, monitorBounds.Bottom - 1) };
+    /// <summary>
+    /// Gives 12 px at 100%; scales below 100 count as 100. At 150% this is ceil(18.0) = 18.
+    /// </summary>
+    internal static int CornerExitBuffer(int scalePercent) => (int)Math.Ceiling(12 * Math.Max(100, scalePercent) / 100d);
+    /// <summary>
+    /// A 48 px square at 100%, 72 at 150%. It grows to cover a bottom taskbar and is capped by the
+    /// monitor's shorter side. On 1920x1080 with the work area ending at 1000, the extent is 80.
+    /// </summary>
+    internal static Rect BottomLeftTriggerArea(MonitorInfo info, int scalePercent)
+    { var requested = (int)Math.Ceiling(48 * Math.Max(100, scalePercent) / 100d); var extent = Math.Max(requested, Math.Max(0, info.Monitor.Bottom - info.Work.Bottom)); extent = Math.Min(extent, Math.Min(info.Monitor.Right - info.Monitor.Left, info.Monitor.Bottom - info.Monitor.Top)); return new() { Left = info.Monitor.Left, Right = info.Monitor.Left + extent, Top = info.Monitor.Bottom - extent, Bottom = info.Monitor.Bottom }; }
+    /// <summary>
+    /// Size must be set before the call or GetMonitorInfo fails.
+    /// </summary>
+    private static MonitorInfo ReadMonitor(Point point) { var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() }; return GetMonitorInfo(MonitorFromPoint(point, 2), ref info) ? info : throw new Win32Exception(); }
+    internal static Rect Bounds(nint window) => GetWindowRect(window, out var rect) ? rect : throw new Win32Exception();
+    internal static void Move(nint window, int x, int y) { if (!SetWindowPos(window, 0, x, y, 0, 0, NoSize | NoZOrder | NoActivatePosition)) throw new Win32Exception(); }
+    internal static void ResizeAndMove(nint window, int x, int y, int width, int height) { if (!SetWindowPos(window, 0, x, y, width, height, NoZOrder | NoActivatePosition)) throw new Win32Exception(); }
+    /// <summary>
+    /// The previous style can legitimately be 0, so the last error is cleared first and only a
+    /// non-zero error counts as failure.
+    /// </summary>
+    internal static void SetPassiveStyles(nint window, bool clickThrough) { var style = (long)GetWindowLongPtr(window, GwlExStyle) | NoActivate | ToolWindow; style = clickThrough ? style | Transparent : style & ~Transparent; Marshal.SetLastPInvokeError(0); if (SetWindowLongPtr(window, GwlExStyle, new IntPtr(style)) == 0 && Marshal.GetLastPInvokeError() != 0) throw new Win32Exception(); }
+    /// <summary>
+    /// The high bit means the left button is down right now.
+    /// </summary>
+    internal static bool IsLeftButtonDown() => (GetAsyncKeyState(0x01) & 0x8000) != 0;
+}
