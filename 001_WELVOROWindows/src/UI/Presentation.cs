@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using WELVORO.Windows.Configuration;
 using WELVORO.Windows.Models;
 using System.Drawing.Drawing2D;

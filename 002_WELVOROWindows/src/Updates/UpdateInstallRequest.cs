@@ -52,7 +52,7 @@ public sealed record UpdateInstallRequest(
         // Accepts sign and t in either order; the optional explicit :443 is allowed because the
         // port is still checked to be 443.
         var match = Regex.Match(value ?? "",
-            @"\Ahttps://download\.vendor-updates\.example(?::443)?/desktop/releases/windows/x64/(?<version>6\.[0-9]{8}\.[1-9][0-9]{0,8})/(?<file>[A-Za-z0-9][A-Za-z0-9._-]*\.zip|" + escaped + @"-v\k<version>-win\.zip)\?(?:sign=[a-fA-F0-9]{32}&t=[1-9][0-9]{0,18}|t=[1-9][0-9]{0,18}&sign=[a-fA-F0-9]{32})\z");
+            @"\Ahttps://download\.vendor\.example(?::443)?/desktop/releases/windows/x64/(?<version>6\.[0-9]{8}\.[1-9][0-9]{0,8})/(?<file>[A-Za-z0-9][A-Za-z0-9._-]*\.zip|" + escaped + @"-v\k<version>-win\.zip)\?(?:sign=[a-fA-F0-9]{32}&t=[1-9][0-9]{0,18}|t=[1-9][0-9]{0,18}&sign=[a-fA-F0-9]{32})\z");
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) ||
             uri.Scheme != Uri.UriSchemeHttps ||
             !match.Success ||
