@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using WELVORO.Windows.Configuration;
 using WELVORO.Windows.Models;
 using System.Drawing.Drawing2D;
