@@ -53,7 +53,7 @@ public class ExtractTests : TempFolder
     [InlineData("app/fifo", 0x11A4 << 16)]              // FIFO mode
     [InlineData("app/junction.dll", 0x400)]             // Windows reparse-point attribute
     [InlineData("app/folder/", Pkg.FileMode)]           // directory entry claiming to be a file
-    [InlineData("app/plain.dll/", Pkg.DirectoryMode)]   // wait: valid directory, but see below
+    [InlineData("app/data/", Pkg.DirectoryMode)]        // directory entry carrying bytes
     [InlineData("app/PrileTor.exe", Pkg.FileMode)]      // duplicate entry
     [InlineData("APP/PrileTor.exe", Pkg.FileMode)]      // duplicate differing only in case
     [InlineData("app/PrileTor.exe/inner.txt", Pkg.FileMode)] // a file used as a folder
@@ -65,5 +65,74 @@ public class ExtractTests : TempFolder
 
         Assert.Throws<InvalidDataException>(() => Extract(entries));
         Assert.False(Directory.Exists(Stage));
+    }
+
+    [Theory]
+    [InlineData("missing")]
+    [InlineData("null")]
+    [InlineData("other-version")]
+    [InlineData("bad-version")]
+    [InlineData("layout")]
+    [InlineData("no-layout")]
+    [InlineData("incomplete")]
+    [InlineData("bad-hash")]
+    [InlineData("negative-bytes")]
+    [InlineData("lists-itself")]
+    [InlineData("listed-twice")]
+    [InlineData("forbidden-path")]
+    public void Refuses_missing_or_invalid_manifest(string fault)
+    {
+        var files = Pkg.Files("new");
+        if (fault == "incomplete") files.Remove("如影随形背单词.exe");
+        var manifest = Pkg.Manifest(files);
+        var listed = manifest.Files;
+        byte[]? json = fault switch
+        {
+            "missing" => null,
+            "null" => "null"u8.ToArray(),
+            "other-version" => Pkg.Json(manifest with { Version = "6.20261215.1" }),
+            "bad-version" => Pkg.Json(manifest with { Version = "6.20260230.1" }),
+            "layout" => Pkg.Json(manifest with { Layout = 2 }),
+            "no-layout" => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Pkg.Json(manifest)).Replace(",\"layout\":1", "")),
+            "bad-hash" => Pkg.Json(manifest with { Files = [listed[0] with { Sha256 = "not-a-hash" }, .. listed[1..]] }),
+            "negative-bytes" => Pkg.Json(manifest with { Files = [listed[0] with { Bytes = -1 }, .. listed[1..]] }),
+            "lists-itself" => Pkg.Json(manifest with { Files = [.. listed, new(PackageSafety.ManifestName, 2, Pkg.Hash([]))] }),
+            "listed-twice" => Pkg.Json(manifest with { Files = [.. listed, listed[0]] }),
+            "forbidden-path" => Pkg.Json(manifest with { Files = [.. listed, new("app/session.dat", 0, Pkg.Hash([]))] }),
+            _ => Pkg.Json(manifest),
+        };
+
+        Assert.Throws<InvalidDataException>(() => Extract(Pkg.Entries(files, json)));
+        if (fault == "missing") Assert.False(Directory.Exists(Stage));
+    }
+
+    [Theory]
+    [InlineData("unlisted")]          // a file the manifest does not name
+    [InlineData("declared-smaller")]  // manifest size below the real size
+    [InlineData("other-content")]     // same size, other hash
+    [InlineData("bomb")]              // expands far beyond 200 times its compressed size
+    public void Refuses_files_that_differ_from_what_is_declared(string fault)
+    {
+        var files = Pkg.Files("new");
+        if (fault == "bomb") files["app/zeros.bin"] = new byte[3 * 1024 * 1024];
+        var manifest = Pkg.Manifest(files);
+        var listed = manifest.Files;
+        if (fault == "declared-smaller") manifest = manifest with { Files = [listed[0] with { Bytes = listed[0].Bytes - 1 }, .. listed[1..]] };
+        if (fault == "other-content") files[listed[0].Path] = [.. files[listed[0].Path].Reverse()];
+        var entries = Pkg.Entries(files, Pkg.Json(manifest));
+        if (fault == "unlisted") entries.Add(("app/extra.dll", [1], Pkg.FileMode));
+
+        Assert.Throws<InvalidDataException>(() => Extract(entries));
+        if (fault == "bomb") Assert.False(Directory.Exists(Stage));
+    }
+
+    [Theory]
+    [InlineData(11)]
+    [InlineData(9)]
+    public void Copy_refuses_stream_longer_or_shorter_than_the_declared_length(int actual)
+    {
+        using var output = new MemoryStream();
+        Assert.Throws<InvalidDataException>(() => PackageSafety.CopyBounded(new MemoryStream(new byte[actual]), output, 10));
+        Assert.True(output.Length <= 10);
     }
 }

@@ -55,7 +55,7 @@ static class Pkg
         {
             var entry = archive.CreateEntry(name, CompressionLevel.Optimal);
             entry.ExternalAttributes = attributes;
-            if (!name.EndsWith('/')) using (var stream = entry.Open()) stream.Write(data);
+            if (data.Length > 0) using (var stream = entry.Open()) stream.Write(data);
         }
         return path;
     }
