@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 namespace WELVORO.Windows.Models;
 internal sealed record WelvoroBatch(JsonElement Response, int? CurrentIndex = null, int DisplayCount = 0, long ProgressSequence = 0, WelvoroProgress PendingProgress = null) {
@@ -37,4 +38,6 @@ internal sealed record WelvoroBatch(JsonElement Response, int? CurrentIndex = nu
  // Запрос сохраняет текущие корень и путь.
  public object NextRequest(string id, string replayItemId = null) => new { schema_version = 1, request_id = id, selection_revision = Revision, scope_path_item_ids = Wire.Get(Response, "scope_path_item_ids"), scope_root_item_id = Wire.OptionalText(Response, "scope_root_item_id"), next_item_id = replayItemId ?? Wire.OptionalText(Response, "next_item_id") };
  // Сдвиг создает новый позиционный дубликат и его исходное событие.
- public WelvoroBatch Move(int index, int count) { Validate(); if (index < 0 || index >= Items.Length || ProgressSequence == long.MaxValue) throw Wire.Invalid(); var sequence = ProgressSequence + 1; var next = this with { CurrentIndex = index, DisplayCount = count, ProgressSequence = sequence }; next = next with { PendingProgress = new(1, Guid.NewGuid().ToString(), Revision, RequestId, Wire.Text(Items[index], "item_id"), index, sequence) }; next.Validate(); return next; } }
+ public WelvoroBatch Move(int index, int count) { Validate(); if (index < 0 || index >= Items.Length || ProgressSequence == long.MaxValue) throw Wire.Invalid(); var sequence = ProgressSequence + 1; var next = this with { CurrentIndex = index, DisplayCount = count, ProgressSequence = sequence }; next = next with { PendingProgress = new(1, Guid.NewGuid().ToString(), Revision, RequestId, Wire.Text(Items[index], "item_id"), index, sequence) }; next.Validate(); return next; }
+ // The current playback is laid over the home data under "playback"; the home object itself is kept as sent.
+ public static JsonNode Overlay(JsonElement home, WelvoroBatch? batch, bool paused, string syncState) { var node = JsonNode.Parse(home.GetRawText()) as JsonObject ?? throw Wire.Invalid(); node["playback"] = new JsonObject { ["current_item"] = batch?.Current is JsonElement item ? JsonNode.Parse(item.GetRawText()) : null, ["current_index"] = batch?.CurrentIndex, ["display_count"] = batch?.DisplayCount ?? 0, ["paused"] = paused, ["sync_state"] = syncState }; return node; } }

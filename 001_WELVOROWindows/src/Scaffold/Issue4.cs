@@ -8,10 +8,4 @@ namespace WELVORO.Windows.Services
         public void Save(Configuration.DesktopSession session) => throw new NotImplementedException();
         public void SaveCursor(Configuration.DesktopSession session) => throw new NotImplementedException();
     }
-    internal sealed class ApiException(int status, string? code, DateTimeOffset? retryAt) : Exception
-    {
-        public int Status => status; public string? Code => code; public DateTimeOffset? RetryAt => retryAt; public bool MembershipDenied => throw new NotImplementedException();
-        public static bool IsTransient(Exception error) => throw new NotImplementedException();
-    }
-    internal sealed class LearningIsolationException(ApiException rejection, Exception inner) : Exception("", inner) { public ApiException Rejection => rejection; }
 }

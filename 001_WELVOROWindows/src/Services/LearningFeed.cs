@@ -51,6 +51,8 @@ internal sealed class LearningFeed : IDisposable
     public bool HasPendingAuthentication => _state?.PendingAuthentication == true;
     public bool IsLocalDemo => _state?.Batch?.IsLocalDemo == true;
     public bool HasCredential => !RequiresExplicitLogin && !_revoked && _state?.Credential is not null;
+    /// <summary>A batch with a current item is loaded, so the readers below may index it.</summary>
+    public bool ContentReady => _state?.Batch?.CurrentIndex is int index && index < _itemIds.Length;
     public string? CurrentItemId => ContentReady ? _itemIds[_state.Batch!.CurrentIndex!.Value] : null;
     public string? CurrentLibraryId => ContentReady ? Wire.Array(Wire.Get(_state.Batch!.Response, "scope_path_item_ids")).Select(Wire.Text).FirstOrDefault() : null;
     public IReadOnlyList<string> CurrentPathTitles => ContentReady ? _pathTitles[_state.Batch!.CurrentIndex!.Value] : Array.Empty<string>();
@@ -573,6 +575,41 @@ internal sealed class LearningFeed : IDisposable
     }, learning: true, mayPronounce: true, cancellation: ct);
 
     public Task Resume() => Task.CompletedTask;
+
+    /// <summary>
+    /// Reports the current position for a page's request. Each request id is taken once (the
+    /// most recent 64 are remembered). Nothing is sent for the demo or without a credential.
+    /// Network failures are only recorded, because the page simply asks again; a 401 or 403 still
+    /// goes through Deny inside Run.
+    /// </summary>
+    public async Task SyncPosition(string requestId)
+    {
+        if (!_positionRequests.Add(requestId)) return;
+        _positionRequestOrder.Enqueue(requestId);
+        if (_positionRequestOrder.Count > 64) _positionRequests.Remove(_positionRequestOrder.Dequeue());
+        // A newer request supersedes a report still in flight, since it reports the current
+        // position anyway. An identity change cancels this source, so a report never goes out
+        // under another account.
+        if (_reporting) _reportCancellation?.Cancel();
+        using var report = new CancellationTokenSource();
+        _reportCancellation = report;
+        _reporting = true;
+        try
+        {
+            await Run(async ct =>
+            {
+                await LoadState();
+                if (!ContentReady || IsLocalDemo || !HasCredential) return;
+                var batch = _state.Batch!;
+                await _api.Progress(new WelvoroProgress(1, requestId, batch.Revision, batch.RequestId, CurrentItemId, batch.CurrentIndex!.Value, batch.ProgressSequence), _state.Credential!, ct);
+            }, cancellation: report.Token);
+        }
+        catch (Exception error) when (error is ApiException or HttpRequestException or TimeoutException) { }
+        finally
+        {
+            if (ReferenceEquals(_reportCancellation, report)) { _reportCancellation = null; _reporting = false; }
+        }
+    }
 
     public Task ReplayRecentWord(string itemId, CancellationToken cancellation = default)
     {
