@@ -29,6 +29,9 @@ public class DownloadTests : TempFolder
     static UpdateInstallRequest Request(byte[] body, string url = Url) =>
         new(Pkg.Version, url, body.Length, Pkg.Hash(body), "/opt/priletor", 4321, 638_000_000_000_000_000, "RFWin.Update." + new string('0', 32));
 
+    readonly List<long> progress = [];
+    Task Report(long bytes) { progress.Add(bytes); return Task.CompletedTask; }
+
     static byte[] Body(int length) { var data = new byte[length]; new Random(7).NextBytes(data); return data; }
 
     [Fact]
@@ -36,9 +39,8 @@ public class DownloadTests : TempFolder
     {
         var body = Body(2 * 1024 * 1024 + 12345);
         var handler = new Handler(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new UnsizedStream(body)) });
-        var progress = new List<long>();
 
-        await Program.DownloadAsync(new HttpClient(handler), Request(body), At("package.zip"), bytes => { progress.Add(bytes); return Task.CompletedTask; }, default);
+        await Program.DownloadAsync(new HttpClient(handler), Request(body), At("package.zip"), Report, default);
 
         Assert.Equal(body, File.ReadAllBytes(At("package.zip")));
         Assert.Equal(new Uri(Url), Assert.Single(handler.Requests));
@@ -73,9 +75,8 @@ public class DownloadTests : TempFolder
         if (fault == "encoding") content.Headers.ContentEncoding.Add("gzip");
         var response = new HttpResponseMessage(fault switch { "redirect" => HttpStatusCode.Found, "partial" => HttpStatusCode.PartialContent, _ => HttpStatusCode.OK }) { Content = content };
         if (fault == "redirect") response.Headers.Location = new Uri(Url);
-        var progress = new List<long>();
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => Program.DownloadAsync(new HttpClient(new Handler(() => response)), request, At("package.zip"), bytes => { progress.Add(bytes); return Task.CompletedTask; }, default));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Program.DownloadAsync(new HttpClient(new Handler(() => response)), request, At("package.zip"), Report, default));
         Assert.DoesNotContain((long)body.Length, progress);
     }
 

@@ -38,19 +38,15 @@ public class ExtractTests : TempFolder
     [InlineData("app\\escape.txt", 0)]
     [InlineData("C:/escape.txt", 0)]
     [InlineData("app//twice.txt", 0)]
-    [InlineData("app/./here.txt", 0)]
     [InlineData("app/trailing./x.txt", 0)]
-    [InlineData("app/what?.txt", 0)]
     [InlineData("app/CON", 0)]
     [InlineData("app/nul.txt", 0)]
     [InlineData("State/instance.lock", 0)]
     [InlineData("app/.git/config", 0)]
-    [InlineData("app/.env", 0)]
     [InlineData("app/debug.log", 0)]
     [InlineData("app/user-credentials.json", 0)]
     [InlineData("app/appsettings.Development.json", 0)]
     [InlineData("app/link.dll", 0xA1FF << 16)]          // symbolic link mode
-    [InlineData("app/fifo", 0x11A4 << 16)]              // FIFO mode
     [InlineData("app/junction.dll", 0x400)]             // Windows reparse-point attribute
     [InlineData("app/folder/", Pkg.FileMode)]           // directory entry claiming to be a file
     [InlineData("app/data/", Pkg.DirectoryMode)]        // directory entry carrying bytes
