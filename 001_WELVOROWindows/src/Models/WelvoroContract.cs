@@ -6,6 +6,8 @@ namespace WELVORO.Windows.Models;
 /// requires exactly 20 ASCII digits or lowercase letters.
 /// </summary>
 internal static class Wire { public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower }; public static JsonException Invalid() => new("学习数据不符合 WELVORO 合同。"); public static JsonElement Get(JsonElement value, string name) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var result) ? result : default; public static string Text(JsonElement value) => value.ValueKind == JsonValueKind.String ? value.GetString()! : throw Invalid(); public static string Text(JsonElement value, string name) => Text(Get(value, name)); public static string? OptionalText(JsonElement value, string name) { var item = Get(value, name); return item.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null ? null : Text(item); } public static long Number(JsonElement value, string name) { var item = Get(value, name); return item.ValueKind == JsonValueKind.Number && item.TryGetInt64(out var result) ? result : throw Invalid(); } public static bool Id(string? value) => value?.Length == 20 && value.All(c => char.IsAsciiDigit(c) || char.IsAsciiLetterLower(c)); public static JsonElement[] Array(JsonElement value) => value.ValueKind == JsonValueKind.Array ? [.. value.EnumerateArray()] : throw Invalid();
+    /// <summary>True when the value is an object that holds the name.</summary>
+    public static bool Has(JsonElement value, string name) => Get(value, name).ValueKind != JsonValueKind.Undefined;
     /// <summary>
     /// JsonElement keeps repeated property names, so this rejects duplicates at any depth, with
     /// case-sensitive comparison.

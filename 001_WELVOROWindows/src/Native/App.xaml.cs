@@ -46,6 +46,9 @@ internal static class Win32
     /// Transparent lets mouse input pass through.
     /// </summary>
     internal const int GwlExStyle = -20; internal const long NoActivate = 0x08000000, ToolWindow = 0x00000080, Transparent = 0x00000020; internal const uint NoSize = 0x0001, NoZOrder = 0x0004, NoActivatePosition = 0x0010;
+    /// <summary>Win32 hit-test codes and the window messages PassiveWindow handles.</summary>
+    internal const int HtLeft = 10, HtRight = 11, HtTop = 12, HtTopLeft = 13, HtTopRight = 14, HtBottom = 15, HtBottomLeft = 16, HtBottomRight = 17;
+    internal const int WmDisplayChange = 0x007E, WmMouseActivate = 0x0021, MaNoActivate = 3, WmEnterSizeMove = 0x0231, WmExitSizeMove = 0x0232, WmCaptureChanged = 0x0215, WmSysCommand = 0x0112;
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool GetCursorPos(out Point point);
     [DllImport("user32.dll")] internal static extern bool GetPhysicalCursorPos(out Point point);
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int virtualKey); [DllImport("user32.dll", SetLastError = true)] private static extern bool GetWindowRect(nint window, out Rect rect); [DllImport("user32.dll", SetLastError = true)] private static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int cx, int cy, uint flags);

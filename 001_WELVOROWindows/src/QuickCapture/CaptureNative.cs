@@ -20,6 +20,9 @@ internal static class CaptureNative
         public nint Extra;
     }
 
+    /// <summary>Mouse messages the low-level hook passes to QuickCaptureService.</summary>
+    internal const int WM_MOUSEMOVE = 0x0200, WM_LBUTTONDOWN = 0x0201, WM_RBUTTONDOWN = 0x0204, WM_MBUTTONDOWN = 0x0207, WM_XBUTTONDOWN = 0x020B;
+
     internal delegate nint HookProc(int code, nint message, nint data);
 
     [DllImport("user32.dll")] internal static extern nint GetForegroundWindow();

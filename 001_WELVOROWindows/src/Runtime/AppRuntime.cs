@@ -291,8 +291,7 @@ internal sealed class AppRuntime : IDisposable
                 () => { ReadSettingsForWeb(); QuickCaptureSettingsRequested?.Invoke(); },
                 () => OpenCapturePage(new Uri(ClientEnvironment.Product, "welvoro-collect.html#membership")),
                 Report,
-                recordLocalLibrary: true,
-                shaking: State.Settings.EffectiveShakeSensitivity);
+                sensitivity: State.Settings.EffectiveShakeSensitivity);
         }
         // Sensitivity is reapplied even when the service already exists, because settings may have
         // changed while it was disposed for an update.
@@ -516,7 +515,7 @@ internal sealed class AppRuntime : IDisposable
     }
 
     private Task ManualMove(bool previous)
-        => ManualNavigate(cancellation => _feed.Move(previous, cancellation: cancellation));
+        => ManualNavigate(cancellation => _feed.Move(previous, false, false, cancellation));
 
     private async Task ManualNavigate(Func<CancellationToken, Task> navigate)
     {
