@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using PrileTor.Stubs;
@@ -19,6 +20,7 @@ public sealed class LearningFeedTests : IDisposable
     private readonly object _gate = new();
     private readonly List<LearningFeed> _feeds = [];
     private string? _stored;
+    private bool _failSaves;
 
     private LearningFeed Feed()
     {
@@ -29,7 +31,7 @@ public sealed class LearningFeedTests : IDisposable
 
     private void Store(DesktopSession session)
     {
-        lock (_gate) _stored = JsonSerializer.Serialize(session, Wire.Json);
+        lock (_gate) _stored = _failSaves ? throw new IOException("State 不可写") : JsonSerializer.Serialize(session, Wire.Json);
     }
 
     private DesktopSession Load()
@@ -63,6 +65,9 @@ public sealed class LearningFeedTests : IDisposable
         Assert.False(home["account"]!["signed_in"]!.GetValue<bool>());
         Assert.Equal(feed.CurrentItemId, home["playback"]!["current_item"]!["item_id"]!.GetValue<string>());
         Assert.True(home["playback"]!["paused"]!.GetValue<bool>());
+        // Moving past the last demo word starts the demo over, without asking the backend.
+        for (var i = 0; i < 5; i++) await feed.Move(false, false, false, CancellationToken.None);
+        Assert.Equal("resilient", feed.Display.Word);
         Assert.Equal(0, _backend.Requests(Batches));
     }
 
@@ -200,6 +205,22 @@ public sealed class LearningFeedTests : IDisposable
         Assert.False(feed.HasCredential);
         Assert.Equal("resilient", feed.Display.Word);
         Assert.Null(Load().Credential);
+    }
+
+    [Fact]
+    public async Task ARevokedCredentialThatCannotBeClearedLocallyStillStopsShowingTheAccount()
+    {
+        var feed = await SignedInMember();
+        _backend.RevokeCredentials("ann");
+        _failSaves = true;
+
+        var error = await Assert.ThrowsAsync<LearningIsolationException>(() => feed.Move(false, false, false, CancellationToken.None));
+
+        Assert.IsAssignableFrom<IOException>(error);
+        Assert.Equal(401, error.Rejection.Status);
+        Assert.Same(error, feed.LastFailure);
+        Assert.True(feed.IsLocalDemo);
+        Assert.Equal("resilient", feed.Display.Word);
     }
 
     [Fact]
