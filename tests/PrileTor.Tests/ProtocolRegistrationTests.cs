@@ -33,42 +33,46 @@ public sealed class ProtocolRegistrationTests
         Assert.Equal(["Read", "WasPrompted", "MarkPrompted", "Backup", "Write " + Command], store.Calls);
     }
 
-    public static TheoryData<string, ProtocolAssociation, bool, ProtocolRegistrationResult, string[]> Decisions => new()
+    // The theories name their case, as the client's types are internal to the public test methods.
+    private static readonly Dictionary<string, ProtocolAssociation> Associations = new()
     {
-        { "user key runs this launcher", new(true, Command, true, null, false, false, null), false, ProtocolRegistrationResult.AlreadyEnabled, ["Read"] },
-        { "chosen ProgId runs this launcher", new(true, "other.exe", true, Command, true, false, "PrileTorUrl"), true, ProtocolRegistrationResult.AlreadyEnabled, ["Read"] },
-        { "asked before", Absent, true, ProtocolRegistrationResult.Skipped, ["Read", "WasPrompted"] },
-        { "learner declines", Absent, false, ProtocolRegistrationResult.Declined, ["Read", "WasPrompted", "MarkPrompted"] },
+        ["absent"] = Absent,
+        ["user key runs this launcher"] = new(true, Command, true, null, false, false, null),
+        ["chosen ProgId runs this launcher"] = new(true, "other.exe", true, Command, true, false, "PrileTorUrl"),
+        ["different command"] = new(true, "\"D:\\old\\PrileTor.exe\" \"%1\"", true, null, false, false, null),
+        ["missing marker"] = new(true, Command, false, null, false, false, null),
+        ["another handler"] = new(true, Command, true, Command, true, true, null),
+        ["no user key, machine key runs it"] = new(false, null, false, Command, true, false, null),
+        ["chosen ProgId runs something else"] = new(true, Command, true, "other.exe", true, false, "OtherApp.Url"),
+        ["chosen ProgId lacks the marker"] = new(true, Command, true, Command, false, false, "PrileTorUrl"),
     };
 
     [Theory]
-    [MemberData(nameof(Decisions))]
-    public void EachOutcomeTouchesOnlyWhatItMust(string _, ProtocolAssociation association, bool prompted, ProtocolRegistrationResult expected, string[] calls)
+    [InlineData("user key runs this launcher", false, "AlreadyEnabled", "Read")]
+    [InlineData("chosen ProgId runs this launcher", true, "AlreadyEnabled", "Read")]
+    [InlineData("absent", true, "Skipped", "Read WasPrompted")]
+    [InlineData("absent", false, "Declined", "Read WasPrompted MarkPrompted")]
+    public void EachOutcomeTouchesOnlyWhatItMust(string association, bool prompted, string expected, string calls)
     {
-        var store = new RecordingStore(association, prompted);
+        var store = new RecordingStore(Associations[association], prompted);
         var asked = 0;
 
-        Assert.Equal(expected, ProtocolRegistration.Ensure(store, Launcher, () => { asked++; return false; }));
+        Assert.Equal(expected, ProtocolRegistration.Ensure(store, Launcher, () => { asked++; return false; }).ToString());
 
-        Assert.Equal(calls, store.Calls);
+        Assert.Equal(calls.Split(' '), store.Calls);
         Assert.Equal(calls.Contains("MarkPrompted") ? 1 : 0, asked);
     }
 
-    public static TheoryData<string, ProtocolAssociation> NotEnabled => new()
-    {
-        { "different command", new(true, "\"D:\\old\\PrileTor.exe\" \"%1\"", true, null, false, false, null) },
-        { "missing marker", new(true, Command, false, null, false, false, null) },
-        { "another handler", new(true, Command, true, Command, true, true, null) },
-        { "no user key, machine key runs it", new(false, null, false, Command, true, false, null) },
-        { "chosen ProgId runs something else", new(true, Command, true, "other.exe", true, false, "OtherApp.Url") },
-        { "chosen ProgId lacks the marker", new(true, Command, true, Command, false, false, "PrileTorUrl") },
-    };
-
     [Theory]
-    [MemberData(nameof(NotEnabled))]
-    public void AnAssociationNotRunningExactlyThisLauncherIsTakenOverWhenAgreed(string _, ProtocolAssociation association)
+    [InlineData("different command")]
+    [InlineData("missing marker")]
+    [InlineData("another handler")]
+    [InlineData("no user key, machine key runs it")]
+    [InlineData("chosen ProgId runs something else")]
+    [InlineData("chosen ProgId lacks the marker")]
+    public void AnAssociationNotRunningExactlyThisLauncherIsTakenOverWhenAgreed(string association)
     {
-        var store = new RecordingStore(association, prompted: false);
+        var store = new RecordingStore(Associations[association], prompted: false);
 
         Assert.Equal(ProtocolRegistrationResult.Enabled, ProtocolRegistration.Ensure(store, Launcher, () => true));
 
