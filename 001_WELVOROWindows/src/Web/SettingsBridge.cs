@@ -49,42 +49,48 @@ internal sealed class SettingsBridge
             JsonElement payload = Wire.Has(root, "payload") ? Wire.Get(root, "payload") : JsonDocument.Parse("{}").RootElement;
             // Arms guarded by IsEmpty refuse any payload content and fall through to the
             // unknown-request throw, which the final catch turns into null.
+            // A failed getHomeData gets its own failure envelope so the page can tell retryable
+            // errors and codes apart.
+            if (type == "getHomeData" && IsEmpty(payload))
+            {
+                try { return Result(requestId, true, await _runtime.Home()); }
+                catch (Exception error) { return HomeFailure(requestId, error); }
+            }
             object? data = type switch
             {
                 "ready" when IsEmpty(payload) => Context(),
                 "getDesktopContext" when IsEmpty(payload) => Context(),
-                "getWELVOROClientSettings" when IsEmpty(payload) => WireSettings(_runtime.ClientSettings()),
-                "applyWELVOROClientSettings" => WireSettings(_runtime.ApplyClientSettings(payload)),
-                "getWindowVisibilityState" => WireSettings(_runtime.ClientSettings()),
-                "setWindowVisibility" => WireSettings(_runtime.ApplyClientSettings(payload)),
+                "getWELVOROClientSettings" when IsEmpty(payload) => WireSettings(_runtime.ReadSettingsForWeb()),
+                "applyWELVOROClientSettings" => await ApplySettings(payload),
+                "getWindowVisibilityState" => _runtime.WindowVisibilityState(),
+                "setWindowVisibility" => After(() => SetWindowVisibility(payload), () => _runtime.WindowVisibilityState()),
                 "getPlaybackState" when IsEmpty(payload) => _runtime.PlaybackState(),
-                "getWELVOROPathTitles" => _runtime.PlaybackState(),
-                "togglePause" when IsEmpty(payload) => _runtime.TogglePause(),
-                "showPrevious" when IsEmpty(payload) => await _runtime.ShowPrevious(),
-                "showNext" when IsEmpty(payload) => await _runtime.ShowNext(),
-                "toggleFloatingWindow" when IsEmpty(payload) => _runtime.ToggleFloatingWindow(),
-                "openClientSettings" when IsEmpty(payload) => _runtime.OpenClientSettings(),
-                "getHomeData" when IsEmpty(payload) => await _runtime.HomeData(),
-                "syncNow" when IsEmpty(payload) => await _runtime.SyncNow(),
+                "getWELVOROPathTitles" => _runtime.WELVOROPathTitles(),
+                "togglePause" when IsEmpty(payload) => After(_runtime.TogglePauseFromWeb, () => _runtime.PlaybackState()),
+                "showPrevious" when IsEmpty(payload) => await After(_runtime.ShowPreviousFromWeb(), () => _runtime.PlaybackState()),
+                "showNext" when IsEmpty(payload) => await After(_runtime.ShowNextFromWeb(), () => _runtime.PlaybackState()),
+                "toggleFloatingWindow" when IsEmpty(payload) => After(_runtime.ToggleFloatingWindow, () => _runtime.PlaybackState()),
+                "openClientSettings" when IsEmpty(payload) => After(_runtime.OpenSettingsFromWeb, () => WireSettings(_runtime.ReadSettingsForWeb())),
+                "syncNow" when IsEmpty(payload) => await After(_runtime.SyncNow(), Context),
                 "getRecentPlayback" when IsEmpty(payload) => _runtime.RecentPlayback(),
-                "replayRecentWord" => _runtime.ReplayRecentWord(payload),
-                "continueLearning" => _runtime.ContinueLearning(payload),
-                "logoutPrileTor" when IsEmpty(payload) => _runtime.Logout(),
-                "quitPrileTor" when IsEmpty(payload) => _runtime.Quit(),
-                "openPrileTorHome" when IsEmpty(payload) => _runtime.OpenWeb("home"),
-                "openPrileTorMember" when IsEmpty(payload) => _runtime.OpenWeb("member"),
-                "openPrileTorWorkbench" => _runtime.OpenWeb("workbench", payload),
-                "openPrileTorPlayback" when IsEmpty(payload) => _runtime.OpenWeb("playback"),
-                "openPrileTorSettings" when IsEmpty(payload) => _runtime.OpenWeb("settings"),
-                "desktopApi" when !_runtime.ReadyForApi => throw new InvalidOperationException("desktop_api_not_ready"),
-                "desktopApi" => await _runtime.DesktopApi(payload),
-                "applyFloatingSettingsLocal" => _runtime.ApplyFloating(payload, false),
-                "saveFloatingSettings" => _runtime.ApplyFloating(payload, true),
-                "openExternal" => _runtime.OpenExternalAddress(payload),
-                "getClientUpdateState" when IsEmpty(payload) => _runtime.UpdateCoordinator.Read(),
-                "checkClientUpdate" when IsEmpty(payload) => _runtime.UpdateCoordinator.Check(true),
-                "downloadClientUpdate" when IsEmpty(payload) => _runtime.UpdateCoordinator.Download(),
-                "dismissClientUpdate" when IsEmpty(payload) => await _runtime.UpdateCoordinator.DismissAndWait(),
+                "replayRecentWord" => await After(ReplayRecentWord(payload), () => _runtime.PlaybackState()),
+                "continueLearning" => await After(_runtime.ContinueLearning(), () => _runtime.PlaybackState()),
+                "logoutPrileTor" when IsEmpty(payload) => await After(_runtime.Logout(), Context),
+                "quitPrileTor" when IsEmpty(payload) => After(_runtime.RequestQuit, () => null),
+                "openPrileTorHome" when IsEmpty(payload) => await After(_runtime.OpenPage("index"), () => null),
+                "openPrileTorMember" when IsEmpty(payload) => await After(_runtime.OpenPage("member"), () => null),
+                "openPrileTorWorkbench" => await After(OpenWorkbench(payload), () => null),
+                "openPrileTorPlayback" when IsEmpty(payload) => await After(_runtime.OpenPage("playback"), () => null),
+                "openPrileTorSettings" when IsEmpty(payload) => await After(_runtime.OpenPage("settings"), () => null),
+                "desktopApi" when !_runtime.HasCredential => throw new InvalidOperationException("desktop_api_not_ready"),
+                "desktopApi" => await _runtime.SettingsConsole(ConsoleQuery(payload)),
+                "applyFloatingSettingsLocal" => await After(_runtime.ApplyFloatingSettings(payload), () => _runtime.FloatingSettings),
+                "saveFloatingSettings" => await After(ApplyAndSaveFloating(payload), () => _runtime.FloatingSettings),
+                "openExternal" => After(() => _runtime.OpenExternal(new Uri(Wire.Text(payload, "url"), UriKind.Absolute)), () => null),
+                "getClientUpdateState" when IsEmpty(payload) => Updates.Read(),
+                "checkClientUpdate" when IsEmpty(payload) => Updates.Check(true),
+                "downloadClientUpdate" when IsEmpty(payload) => Updates.Download(),
+                "dismissClientUpdate" when IsEmpty(payload) => await Updates.DismissAndWait(),
                 _ => throw new InvalidOperationException("unknown_or_invalid_request")
             };
             return Result(requestId, true, data);
@@ -97,6 +103,49 @@ internal sealed class SettingsBridge
         }
         catch { return null; }
     }
+
+    private static object? After(Action action, Func<object?> state) { action(); return state(); }
+
+    private static async Task<object?> After(Task action, Func<object?> state) { await action; return state(); }
+
+    /// <summary>
+    /// The schema the page sends is remembered, so later replies strip the fields it does not know.
+    /// </summary>
+    private async Task<object?> ApplySettings(JsonElement payload)
+    {
+        ClientSettings settings = ClientSettings.Parse(payload, _runtime.ReadSettingsForWeb());
+        _settingsSchema = Wire.Get(payload, "schema_version").GetInt32();
+        await _runtime.ApplySettings(settings);
+        return WireSettings(_runtime.ReadSettingsForWeb());
+    }
+
+    private void SetWindowVisibility(JsonElement payload)
+    {
+        Wire.Keys(payload, new[] { "target", "visible" });
+        string target = Wire.Text(payload, "target");
+        if (target is not ("window" or "all")) throw Wire.Invalid();
+        _runtime.SetWindowVisibility(target, Wire.Get(payload, "visible").GetBoolean());
+    }
+
+    private Task ReplayRecentWord(JsonElement payload)
+    {
+        Wire.Keys(payload, new[] { "itemId" });
+        return _runtime.ReplayRecentWord(Wire.Text(payload, "itemId"));
+    }
+
+    private Task OpenWorkbench(JsonElement payload)
+    {
+        Wire.Keys(payload, Array.Empty<string>(), new[] { "destination" });
+        return _runtime.OpenPage("workbench", Wire.OptionalText(payload, "destination"));
+    }
+
+    private async Task ApplyAndSaveFloating(JsonElement payload)
+    {
+        await _runtime.ApplyFloatingSettings(payload);
+        await _runtime.SaveFloatingSettings();
+    }
+
+    private ClientUpdateCoordinator Updates => _runtime.Updates ?? throw new InvalidOperationException("updates_not_ready");
 
     private object Context()
     {
