@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using WELVORO.Windows.Configuration;
+using WELVORO.Windows.Models;
 using WELVORO.Windows.Native;
 using WELVORO.Windows.Runtime;
 using WELVORO.Windows.Services;
@@ -26,6 +28,113 @@ public partial class App : Application
     private ClientStartupStatistics _startupStatistics;
 
     internal WebViewRuntimeCheckResult StartupWebViewCheck { get; private set; }
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        _startupStatistics = new ClientStartupStatistics();
+        ActivationRequest request;
+        try
+        {
+            request = ActivationRequest.Parse(e.Args);
+        }
+        catch (ArgumentException error)
+        {
+            AppDialog.Show(error.Message);
+            Shutdown(1);
+            return;
+        }
+
+        try
+        {
+            AppPaths.Initialize();
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            AppDialog.Show("无法准备 EXE 同目录的 State 数据目录，客户端将退出。" + error.Message);
+            Shutdown(1);
+            return;
+        }
+        try
+        {
+            // Held for the whole run: the update helper replaces files only once no instance
+            // holds it.
+            _instanceLock = new FileStream(Path.Combine(AppPaths.StateDirectory, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        }
+        catch (IOException)
+        {
+            // Another instance runs: it gets this start's request and this process ends.
+            if (!await SingleInstanceChannel.Forward(request))
+            {
+                AppDialog.Show("如影随形背单词已在运行，但未能响应本次打开，请稍后重试。");
+            }
+            Shutdown();
+            return;
+        }
+        catch (UnauthorizedAccessException error)
+        {
+            AppDialog.Show("无法写入 EXE 同目录的 State，客户端将退出。" + error.Message);
+            Shutdown(1);
+            return;
+        }
+        _startupStatistics.Record("instance");
+
+        StartupWebViewCheck = WebViewRuntimeCheck.Check();
+        _startupStatistics.Record("webview");
+
+        SettingsStore store = new SettingsStore();
+        LocalState state;
+        try
+        {
+            state = store.Load();
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            // The broken file stays as it is; starting with defaults would overwrite it on the
+            // first save.
+            AppDialog.Show("State 中的本机设置 settings.json 无法读取，原文件已保留，未作覆盖。请修复或移走该文件后重新启动客户端。");
+            Shutdown(1);
+            return;
+        }
+        _startupStatistics.Record("settings");
+
+        _runtime = new AppRuntime(store, state);
+        _main = new UI.MainWindow(_runtime, StartupWebViewCheck, HandleActivation);
+        _tray = new TrayIcon(_runtime, () => _main.Open(false, true), () => RequestExit());
+        _keys = new HotKeyService(_runtime.ToggleVisible, _runtime.ToggleFollow, _runtime.TogglePause, _runtime.ToggleAllWindows);
+        _runtime.AttachHotKeys(_keys.Configure);
+        // The pipe may deliver off the UI thread.
+        _activations = new SingleInstanceChannel(next => Dispatcher.BeginInvoke(new Action(() => HandleActivation(next))));
+        _runtime.OpenRequested += settings => _main.Open(settings, true);
+        _runtime.QuitRequested += () => RequestExit();
+        _runtime.Notice += _main.ShowNotice;
+        _runtime.PageRequested += _main.Navigate;
+        _runtime.HomeReloadRequested += _main.ReloadHome;
+        _runtime.SettingsChanged += _main.NotifySettingsChanged;
+        _runtime.QuickCaptureSettingsRequested += () => _main.Open(true, true);
+        _startupStatistics.Record("window");
+
+        _runtime.Start();
+        _startupStatistics.Record("runtime");
+        try
+        {
+            ProtocolRegistration.Ensure(new WindowsProtocolRegistrationStore(AppPaths.LauncherPath), AppPaths.LauncherPath, () => AppDialog.Show(
+                "允许网站上的“启动”“登录”等链接直接打开如影随形背单词吗？只会为当前 Windows 用户登记，之后不再询问。",
+                "网页唤起客户端",
+                _main,
+                "允许",
+                "暂不"));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException or InvalidOperationException)
+        {
+            // The client runs on without it; only links from the website cannot reach it.
+            _runtime.Report("未能登记网页唤起，网站上的链接暂时无法打开客户端。");
+        }
+        _startupStatistics.Record("protocol");
+
+        HandleActivation(request);
+        _ = StartUpdateChecks();
+    }
 
     private async Task StartUpdateChecks()
     {
