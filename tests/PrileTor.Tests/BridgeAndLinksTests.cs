@@ -53,6 +53,17 @@ public sealed class BridgeAndLinksTests
         var other = Result(SettingsBridge.HomeFailure("r", new IOException("disk")));
         Assert.Equal(JsonValueKind.Null, other.GetProperty("code").ValueKind);
         Assert.Equal("首页数据暂时无法读取，请稍后重试。", other.GetProperty("message").GetString());
+        Assert.False(other.GetProperty("retryable").GetBoolean());
+    }
+
+    [Fact]
+    public void HomeFailureMarksTransientErrorsRetryableAndGivesMembershipItsOwnMessage()
+    {
+        Assert.True(Result(SettingsBridge.HomeFailure("r", new ApiException(503, null, null))).GetProperty("retryable").GetBoolean());
+        var membership = Result(SettingsBridge.HomeFailure("r", new ApiException(403, ApiException.MembershipRequired, null)));
+        Assert.Equal("", membership.GetProperty("message").GetString());
+        Assert.Equal(ApiException.MembershipRequired, membership.GetProperty("code").GetString());
+        Assert.False(membership.GetProperty("retryable").GetBoolean());
     }
 
     [Theory]
