@@ -12,7 +12,8 @@ public sealed class BackgroundWriterTests
     private static readonly LocalState A = new() { Paused = true }, B = new() { ExpandedWidth = 400 },
         C = new() { ExpandedWidth = 500 }, D = new() { ExpandedHeight = 300 }, E = new() { FontFamily = "微软雅黑" };
 
-    [Fact]
+    // A writer that blocks its caller would hang these tests; the timeout turns that into a failure.
+    [Fact(Timeout = 10_000)]
     public async Task MovingBetweenWordsNeverWaitsOnDiskAndTheExitWaitsForTheNewestCursor()
     {
         var disk = new Disk<DesktopSession>();
@@ -33,7 +34,7 @@ public sealed class BackgroundWriterTests
         Assert.Equal(1, disk.MostAtOnce);
     }
 
-    [Fact]
+    [Fact(Timeout = 10_000)]
     public async Task QueuedPreferencesKeepOnlyTheNewestAndWhenIdleWaitsForTheDrain()
     {
         var disk = new Disk<LocalState>();
@@ -52,7 +53,7 @@ public sealed class BackgroundWriterTests
         Assert.Equal(1, disk.MostAtOnce);
     }
 
-    [Fact]
+    [Fact(Timeout = 10_000)]
     public async Task AnExplicitSaveIsNotOvertakenByAnOlderQueuedSnapshot()
     {
         var disk = new Disk<LocalState>();
@@ -75,7 +76,7 @@ public sealed class BackgroundWriterTests
         Assert.Equal(1, disk.MostAtOnce);
     }
 
-    [Fact]
+    [Fact(Timeout = 10_000)]
     public async Task AFailedBackgroundWriteIsReportedWhileExplicitSavesThrow()
     {
         var reports = new List<Exception>();
@@ -91,7 +92,7 @@ public sealed class BackgroundWriterTests
         Assert.IsType<UnauthorizedAccessException>(Assert.Single(reports));
     }
 
-    [Fact]
+    [Fact(Timeout = 10_000)]
     public async Task DisposingFinishesThePendingWriteAndTakesNoNewOnes()
     {
         var disk = new Disk<LocalState>();
