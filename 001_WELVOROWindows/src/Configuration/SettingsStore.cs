@@ -113,29 +113,40 @@ public sealed class SettingsStore
         candidate.Settings.Validate();
         FloatingSettingsPatch.ValidateFont(candidate.FontFamily);
         RejectLink();
+        WriteAtomically(AppPaths.SettingsFile, file => JsonSerializer.Serialize(file, candidate, ClientSettings.Json));
+    }
+
+    /// <summary>
+    /// Writes through a fresh temp file beside the target, then moves it over the target. The
+    /// session and update-preference stores write the same way.
+    /// </summary>
+    internal static void WriteAtomically(string path, Action<FileStream> write)
+    {
         // A unique name with CreateNew never reuses or overwrites an existing temp file.
-        string temp = Path.Combine(AppPaths.StateDirectory, $"settings-{Guid.NewGuid():N}.tmp");
+        string temp = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, $"{Path.GetFileNameWithoutExtension(path)}-{Guid.NewGuid():N}.tmp");
         try
         {
             using (FileStream file = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                JsonSerializer.Serialize(file, candidate, ClientSettings.Json);
+                write(file);
                 // Flushed to disk before the move so the replaced file never points at unwritten
                 // data.
                 file.Flush(true);
             }
-            File.Move(temp, AppPaths.SettingsFile, true);
+            File.Move(temp, path, true);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
-    private static void RejectLink()
+    private static void RejectLink() => RejectLink(AppPaths.SettingsFile, "设置文件不能指向目录外。");
+
+    internal static void RejectLink(string path, string message)
     {
         try
         {
             // A missing file is allowed here; only an existing reparse point is refused.
-            if ((File.GetAttributes(AppPaths.SettingsFile) & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("设置文件不能指向目录外。");
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
+                throw new IOException(message);
         }
         catch (FileNotFoundException) { }
     }

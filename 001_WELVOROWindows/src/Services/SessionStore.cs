@@ -82,31 +82,9 @@ internal sealed class SessionStore
         byte[] protectedBytes;
         try { protectedBytes = ProtectedData.Protect(bytes, Entropy, DataProtectionScope.CurrentUser); }
         finally { CryptographicOperations.ZeroMemory(bytes); }
-        // A unique name with CreateNew never reuses or overwrites an existing temp file.
-        var temp = Path.Combine(AppPaths.StateDirectory, $"session-{Guid.NewGuid():N}.tmp");
-        try
-        {
-            using (var file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                file.Write(protectedBytes);
-                // Flushed to disk before the move so the replaced file never points at unwritten
-                // data.
-                file.Flush(true);
-            }
-            File.Move(temp, SessionFile, true);
-            _saved = session;
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        SettingsStore.WriteAtomically(SessionFile, file => file.Write(protectedBytes));
+        _saved = session;
     }
 
-    private static void RejectLink()
-    {
-        try
-        {
-            // A missing file is allowed here; only an existing reparse point is refused.
-            if ((File.GetAttributes(SessionFile) & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("会话文件不能指向目录外。");
-        }
-        catch (FileNotFoundException) { }
-    }
+    private static void RejectLink() => SettingsStore.RejectLink(SessionFile, "会话文件不能指向目录外。");
 }

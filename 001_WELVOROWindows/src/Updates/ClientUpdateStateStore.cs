@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using WELVORO.Windows.Configuration;
 using WELVORO.Windows.Models;
 
 namespace WELVORO.Windows.Updates;
@@ -26,29 +27,8 @@ internal sealed class ClientUpdateStateStore(string path) : IClientUpdateStateSt
     public void SaveIgnoredVersions(IReadOnlyCollection<string> versions)
     {
         RejectLink();
-        // A unique name with CreateNew never reuses or overwrites an existing temp file.
-        string temp = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, $"update-preferences-{Guid.NewGuid():N}.tmp");
-        try
-        {
-            using (FileStream file = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                JsonSerializer.Serialize(file, new { ignored_versions = versions });
-                // On disk before the move, so the replaced file never points at unwritten data.
-                file.Flush(true);
-            }
-            File.Move(temp, path, true);
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        SettingsStore.WriteAtomically(path, file => JsonSerializer.Serialize(file, new { ignored_versions = versions }));
     }
 
-    private void RejectLink()
-    {
-        try
-        {
-            // A missing file is allowed here; only an existing reparse point is refused.
-            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("更新偏好文件不能指向目录外。");
-        }
-        catch (FileNotFoundException) { }
-    }
+    private void RejectLink() => SettingsStore.RejectLink(path, "更新偏好文件不能指向目录外。");
 }
