@@ -1540,7 +1540,7 @@ internal sealed class AppRuntime : IDisposable
 
     internal Task WhenPreferencesSaved() => _preferences.WhenIdle();
 
-    private static void OpenBrowser(Uri url)
+    internal static void OpenBrowser(Uri url)
     {
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url.AbsoluteUri)
         {

@@ -202,7 +202,7 @@ internal sealed class MainWindow : Window, IDisposable
     {
         // Only web addresses are handed to the browser; other schemes are dropped.
         if (!Uri.TryCreate(raw, UriKind.Absolute, out var uri) || uri.Scheme is not ("https" or "http")) return;
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose(); }
+        try { AppRuntime.OpenBrowser(uri); }
         catch (Win32Exception) { _runtime.Report("未能打开浏览器，请重试。"); }
     }
 
