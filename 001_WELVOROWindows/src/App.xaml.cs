@@ -32,7 +32,6 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        _startupStatistics = new ClientStartupStatistics();
         ActivationRequest request;
         try
         {
@@ -77,10 +76,8 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
-        _startupStatistics.Record("instance");
 
         StartupWebViewCheck = WebViewRuntimeCheck.Check();
-        _startupStatistics.Record("webview");
 
         SettingsStore store = new SettingsStore();
         LocalState state;
@@ -96,7 +93,6 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
-        _startupStatistics.Record("settings");
 
         _runtime = new AppRuntime(store, state);
         _main = new UI.MainWindow(_runtime, StartupWebViewCheck, HandleActivation);
@@ -112,10 +108,8 @@ public partial class App : Application
         _runtime.HomeReloadRequested += _main.ReloadHome;
         _runtime.SettingsChanged += _main.NotifySettingsChanged;
         _runtime.QuickCaptureSettingsRequested += () => _main.Open(true, true);
-        _startupStatistics.Record("window");
 
         _runtime.Start();
-        _startupStatistics.Record("runtime");
         try
         {
             ProtocolRegistration.Ensure(new WindowsProtocolRegistrationStore(AppPaths.LauncherPath), AppPaths.LauncherPath, () => AppDialog.Show(
@@ -130,7 +124,6 @@ public partial class App : Application
             // The client runs on without it; only links from the website cannot reach it.
             _runtime.Report("未能登记网页唤起，网站上的链接暂时无法打开客户端。");
         }
-        _startupStatistics.Record("protocol");
 
         HandleActivation(request);
         _ = StartUpdateChecks();

@@ -1,16 +1,8 @@
-using System.Diagnostics;
-
 namespace WELVORO.Windows.Runtime;
 
 /// <summary>
-/// When each step of this startup finished, measured from the start of App.OnStartup.
+/// The type of App's startup statistics field. Nothing reads startup timings, so it records none.
 /// </summary>
 internal sealed class ClientStartupStatistics
 {
-    private readonly Stopwatch _clock = Stopwatch.StartNew();
-    private readonly List<(string Step, TimeSpan Elapsed)> _steps = [];
-
-    public IReadOnlyList<(string Step, TimeSpan Elapsed)> Steps => _steps;
-
-    public void Record(string step) => _steps.Add((step, _clock.Elapsed));
 }
