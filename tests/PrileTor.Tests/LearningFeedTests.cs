@@ -88,6 +88,7 @@ public sealed class LearningFeedTests : IDisposable
         Assert.Equal(!member, feed.IsLocalDemo);
         Assert.Equal(member ? "apple" : "resilient", feed.Display.Word);
         var home = await feed.Home(paused: false);
+        Assert.Equal("ready", feed.SyncState);
         Assert.True(home["account"]!["signed_in"]!.GetValue<bool>());
         Assert.Equal(member ? "四级词汇" : "体验词表", home["selection"]!["title"]!.GetValue<string>());
         Assert.Equal(feed.Display.Word, home["playback"]!["current_item"]!["title"]!.GetValue<string>());

@@ -832,7 +832,9 @@ internal sealed class LearningFeed : IDisposable
             try
             {
                 guard();
-                return project(response);
+                var value = project(response);
+                if (SyncState == "connecting") SyncState = "ready";
+                return value;
             }
             finally { _operations.Release(); }
         }
