@@ -65,8 +65,16 @@ public sealed class LearningFeedTests : IDisposable
         Assert.False(home["account"]!["signed_in"]!.GetValue<bool>());
         Assert.Equal(feed.CurrentItemId, home["playback"]!["current_item"]!["item_id"]!.GetValue<string>());
         Assert.True(home["playback"]!["paused"]!.GetValue<bool>());
-        // Moving past the last demo word starts the demo over, without asking the backend.
-        for (var i = 0; i < 5; i++) await feed.Move(false, false, false, CancellationToken.None);
+        // Moving past the last demo word starts the demo over, without asking the backend. Each demo
+        // word is spoken from its clip in the client's embedded bank.
+        for (var i = 0; i < 5; i++)
+        {
+            var resource = feed.Display.PronunciationAudioResource;
+            Assert.True(feed.Display.CanPronounce, feed.Display.Word);
+            using (var clip = typeof(LearningFeed).Assembly.GetManifestResourceStream(resource!))
+                Assert.True(clip is { Length: > 0 }, resource);
+            await feed.Move(false, false, false, CancellationToken.None);
+        }
         Assert.Equal("resilient", feed.Display.Word);
         Assert.Equal(0, _backend.Requests(Batches));
     }

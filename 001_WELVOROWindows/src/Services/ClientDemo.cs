@@ -44,6 +44,8 @@ internal static class ClientDemo
                 title = word.Word,
                 content_schema = "word_payload_v2",
                 path_titles = new[] { Title },
+                // Spoken from the client's embedded bank, as the demo has no audio URL.
+                local_audio_resource = $"WELVORO.Windows.Resources.ClientDemoAudio.{word.Word}.mp3",
                 payload = new
                 {
                     schema_version = 2,
