@@ -21,10 +21,11 @@ public sealed class LearningFeedTests : IDisposable
     private readonly List<LearningFeed> _feeds = [];
     private string? _stored;
     private bool _failSaves;
+    private bool _offline;
 
     private LearningFeed Feed()
     {
-        var feed = new LearningFeed(new PrileTorApiClient(_backend), saveCursor: Store, save: Store, load: Load);
+        var feed = new LearningFeed(new PrileTorApiClient(new Network(_backend, () => _offline)), saveCursor: Store, save: Store, load: Load);
         _feeds.Add(feed);
         return feed;
     }
@@ -40,6 +41,13 @@ public sealed class LearningFeedTests : IDisposable
     }
 
     public void Dispose() => _feeds.ForEach(feed => feed.Dispose());
+
+    /// <summary>Hands requests to the backend stand-in, or fails them as a dropped connection does.</summary>
+    private sealed class Network(HttpMessageHandler backend, Func<bool> offline) : DelegatingHandler(backend)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            offline() ? throw new HttpRequestException("网络不可用") : base.SendAsync(request, cancellationToken);
+    }
 
     /// <summary>A member "ann" with five words, signed in; the bootstrap batch holds only the first.</summary>
     private async Task<LearningFeed> SignedInMember(params string[] words)
@@ -100,6 +108,16 @@ public sealed class LearningFeedTests : IDisposable
         Assert.True(home["account"]!["signed_in"]!.GetValue<bool>());
         Assert.Equal(member ? "四级词汇" : "体验词表", home["selection"]!["title"]!.GetValue<string>());
         Assert.Equal(feed.Display.Word, home["playback"]!["current_item"]!["title"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task AHomeQueryWithoutANetworkLeavesTheSyncStateBlocked()
+    {
+        var feed = await SignedInMember();
+        _offline = true;
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => feed.Home(paused: false));
+        Assert.Equal("blocked", feed.SyncState);
     }
 
     [Fact]

@@ -28,7 +28,8 @@ internal static class PronunciationAudioPolicy
         var resourceName = raw.Trim();
         // Ordinal, case-sensitive match; ".MP3" is rejected.
         if (!resourceName.StartsWith(EmbeddedResourcePrefix, StringComparison.Ordinal)
-            || !resourceName.EndsWith(".mp3", StringComparison.Ordinal))
+            || !resourceName.EndsWith(".mp3", StringComparison.Ordinal)
+            || resourceName.Length < EmbeddedResourcePrefix.Length + 4)
             return null;
 
         // TAMPERING BOUNDARY: resource names are public configuration strings.

@@ -228,7 +228,7 @@ internal static class WelvoroWord
             if (!match.Success) return compact;
             // A text that is only a bare label with nothing after it is kept whole. Otherwise
             // everything from the label onward is cut, and a label on the first line leaves "".
-            if (match.Value.Trim() == match.Groups["label"].Value &&
+            if (string.IsNullOrWhiteSpace(compact[..match.Index]) && match.Value.Trim() == match.Groups["label"].Value &&
                 string.IsNullOrWhiteSpace(compact[(match.Index + match.Length)..])) return compact;
             return compact[..match.Index].TrimEnd();
         }

@@ -101,7 +101,9 @@ internal sealed record ClipboardSnapshot(ClipboardPart[] Parts)
         if (terminator is < 0 or > 200_000)
             return null;
         // Throwing on invalid UTF-16 makes broken text fall to the null result.
-        var copied = new UnicodeEncoding(false, false, true).GetString(bytes, 0, terminator);
+        string copied;
+        try { copied = new UnicodeEncoding(false, false, true).GetString(bytes, 0, terminator); }
+        catch (DecoderFallbackException) { return null; }
         return string.IsNullOrWhiteSpace(copied) ? null : copied;
     }
 }

@@ -158,7 +158,7 @@ internal sealed class QuickCaptureCard : Window, IDisposable
         _screenshot = screenshot;
         _preview.Text = selection.Text is { } text
             ? string.Concat(text.EnumerateRunes().Take(160)
-                .Select(r => r.ToString())).Replace('\n', ' ')
+                .Select(r => r.ToString())).ReplaceLineEndings(" ")
             : "没有获得文字内容";
         _preview.Foreground = selection.Text is null ? PlaceholderInk : Ink;
         _previewBorder.BorderThickness = new(selection.Text is null ? 0 : 3, 0, 0, 0);

@@ -785,7 +785,7 @@ internal sealed class LearningFeed : IDisposable
     public async Task<JsonElement> SaveFloatingSettings(JsonElement payload)
     {
         var identity = UpdateIdentityEpoch;
-        using var pending = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, _scope.Token);
+        using var pending = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
         await _settingsRequests.WaitAsync(pending.Token);
         try
         {
@@ -840,6 +840,7 @@ internal sealed class LearningFeed : IDisposable
         }
         catch (OperationCanceledException) { SyncState = "blocked"; throw; }
         catch (Exception) when (call is { IsCancellationRequested: true }) { SyncState = "blocked"; throw new OperationCanceledException(call.Token); }
+        catch (Exception) { SyncState = "blocked"; throw; }
         finally { call?.Dispose(); }
         void guard()
         {
