@@ -785,8 +785,7 @@ internal sealed class LearningFeed : IDisposable
     public async Task<JsonElement> SaveFloatingSettings(JsonElement payload)
     {
         var identity = UpdateIdentityEpoch;
-        using var pending = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
-        await _settingsRequests.WaitAsync(pending.Token);
+        await _settingsRequests.WaitAsync(_stop.Token);
         try
         {
             if (identity != UpdateIdentityEpoch) throw new OperationCanceledException();
