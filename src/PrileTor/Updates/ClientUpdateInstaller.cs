@@ -10,7 +10,7 @@ using WELVORO.Windows.Configuration;
 namespace WELVORO.Windows.Updates;
 
 /// <summary>
-/// The client's side of the update helper's protocol (002_WELVOROWindows/src/Updater/Program.cs).
+/// The client's side of the update helper's protocol (src/PrileTor.Updater/Updater/Program.cs).
 /// The helper runs from a fresh State/Temp/Updates/&lt;id&gt;/helper folder, reads request.json beside
 /// it, connects to this process's pipe and reports PROGRESS n, then READY or FAILED. On READY the
 /// client prepares its exit, answers EXIT and exits; the helper then waits for it to be gone and
