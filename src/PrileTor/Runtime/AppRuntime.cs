@@ -48,7 +48,7 @@ internal sealed class AppRuntime : IDisposable
     private bool _exitPrepared;
     private bool _logoutInProgress;
     private QuickCaptureService? _quickCapture;
-    private CancellationTokenSource? _collection;
+    private CancellationTokenSource? _collectionCancellation;
     private string? _learningFailure;
     private string? _lastNotice;
 
@@ -155,7 +155,7 @@ internal sealed class AppRuntime : IDisposable
 
     public void Start()
     {
-        StartQuickCaptureAfterCancelledUpdate();
+        StartQuickCapture();
         ApplyPresentation();
         _rotation.Interval = TimeSpan.FromSeconds(State.Settings.IntervalSeconds);
         _rotation.Start();
@@ -197,7 +197,7 @@ internal sealed class AppRuntime : IDisposable
             return;
         }
         UpdateExitPending = true;
-        _collection?.Cancel();
+        _collectionCancellation?.Cancel();
         _quickCapture?.Dispose();
         _quickCapture = null;
         _rotation.Stop();
@@ -277,11 +277,11 @@ internal sealed class AppRuntime : IDisposable
         {
             _rotation.Start();
             ScheduleLearningRecovery();
-            StartQuickCaptureAfterCancelledUpdate();
+            StartQuickCapture();
         }
     }
 
-    private void StartQuickCaptureAfterCancelledUpdate()
+    private void StartQuickCapture()
     {
         if (_quickCapture is null)
         {
@@ -318,9 +318,9 @@ internal sealed class AppRuntime : IDisposable
         }
         // A new selection replaces any collection still in progress. The older one sees
         // cancellation and quits without reporting.
-        _collection?.Cancel();
+        _collectionCancellation?.Cancel();
         using var pending = new CancellationTokenSource();
-        _collection = pending;
+        _collectionCancellation = pending;
         try
         {
             await _initialization.WaitAsync(pending.Token);
@@ -399,9 +399,9 @@ internal sealed class AppRuntime : IDisposable
         }
         finally
         {
-            if (ReferenceEquals(_collection, pending))
+            if (ReferenceEquals(_collectionCancellation, pending))
             {
-                _collection = null;
+                _collectionCancellation = null;
             }
         }
     }
@@ -608,25 +608,25 @@ internal sealed class AppRuntime : IDisposable
     public JsonElement WELVOROPathTitles()
     {
         var library = _feed.CurrentLibraryId;
-        var dictionary = ContentReady ? _feed.CurrentItemId : null;
+        var itemId = ContentReady ? _feed.CurrentItemId : null;
         var word = ContentReady ? _feed.Display.Word : string.Empty;
         IReadOnlyList<string> titles = ContentReady ? _feed.CurrentPathTitles : Array.Empty<string>();
         return JsonSerializer.SerializeToElement(new
         {
             version = 1,
             currentLibraryId = library,
-            currentItemId = dictionary,
+            currentItemId = itemId,
             currentWord = word,
             pathTitles = titles,
         });
     }
 
-    internal (string StateJson, string? DictionaryItemId, IReadOnlyList<string> PathTitles) PlaybackPresentation()
+    internal (string StateJson, string? ItemId, IReadOnlyList<string> PathTitles) PlaybackPresentation()
     {
         var state = PlaybackState().GetRawText();
-        var dictionary = ContentReady ? _feed.CurrentItemId : null;
+        var itemId = ContentReady ? _feed.CurrentItemId : null;
         IReadOnlyList<string> titles = ContentReady ? _feed.CurrentPathTitles : Array.Empty<string>();
-        return (state, dictionary, titles);
+        return (state, itemId, titles);
     }
 
     public Task ApplyFloatingSettings(JsonElement payload) => ApplyReliableChange(
@@ -1223,7 +1223,7 @@ internal sealed class AppRuntime : IDisposable
         StopPlaybackOperation();
         // Reload is requested only on the transition into signed-out, not when the state was
         // already signed out.
-        var changedToken = !State.RequiresExplicitLogin;
+        var wasSignedIn = !State.RequiresExplicitLogin;
         _resumePlaybackAfterFollowRestore = false;
         _resumePlaybackAfterWindowRestore = false;
         // State is assigned directly, skipping Commit. Sign-out then still applies during an
@@ -1258,7 +1258,7 @@ internal sealed class AppRuntime : IDisposable
             Report("本机已停止播放，但浮窗暂时无法更新。");
         }
         Changed?.Invoke();
-        if (changedToken)
+        if (wasSignedIn)
         {
             HomeReloadRequested?.Invoke();
         }
@@ -1514,7 +1514,7 @@ internal sealed class AppRuntime : IDisposable
         // going through CancelUpdateExit.
         BeginExit();
         _disposed = true;
-        _collection?.Cancel();
+        _collectionCancellation?.Cancel();
         _quickCapture?.Dispose();
         Updates?.Dispose();
         CancelLearningRecovery();

@@ -6,7 +6,7 @@ internal sealed class ClientSettingsSaveException : Exception
     /// Message is left null so the inner exception carries the detail.
     /// </summary>
     public ClientSettingsSaveException(Exception innerException)
-        : base((string?)null, innerException)
+        : base(null, innerException)
     {
     }
 }
