@@ -90,8 +90,8 @@ static class PackageSafety
             total = checked(total + entry.Bytes);
             if (total > MaximumExpandedBytes) throw new InvalidDataException("程序清单超出大小限制。");
         }
-        if (manifest.Layout != 1) throw new InvalidDataException("不支持的程序目录布局。");
-        foreach (var required in Required.Select(path => "app/" + path).Concat(["如影随形背单词.exe", "app/priletor-program.txt"]))
+        if (manifest.Layout != PackageLayout.Launcher) throw new InvalidDataException("不支持的程序目录布局。");
+        foreach (var required in Required.Select(path => "app/" + path).Concat([InstallationLayout.LauncherName, "app/priletor-program.txt"]))
             if (!paths.TryGetValue(required, out var isDirectory) || isDirectory) throw new InvalidDataException("程序包不完整。");
         return manifest;
     }
@@ -205,11 +205,10 @@ static class PackageSafety
         InstallationLayout.ValidateRoot(stage);
         foreach (var path in new[] { "PrileTor.exe", "PrileTor.dll", "Updater/PrileTor.Updater.exe", "Updater/PrileTor.Updater.dll" }
             .Select(path => prefix + path)
-            .Concat(["如影随形背单词.exe"]))
+            .Concat([InstallationLayout.LauncherName]))
         {
             var physical = Under(stage, path);
-            var info = FileVersionInfo.GetVersionInfo(physical);
-            if (info.ProductVersion != version)
+            if (FileVersionInfo.GetVersionInfo(physical).ProductVersion != version)
                 throw new InvalidDataException("程序版本与指定目标不符。");
             using var reader = new BinaryReader(File.OpenRead(physical));
             if (reader.ReadUInt16() != 0x5A4D) throw new InvalidDataException("程序不是 PE 文件。");
@@ -234,11 +233,11 @@ static class PackageSafety
     internal static string EntryPoint(ProgramManifest manifest)
     {
         _ = manifest;
-        return "如影随形背单词.exe";
+        return InstallationLayout.LauncherName;
     }
     internal static void ValidateDestinations(string install, ProgramManifest previous, ProgramManifest incoming)
     {
-        if (previous.Layout != 1 || incoming.Layout != 1)
+        if (previous.Layout != PackageLayout.Launcher || incoming.Layout != PackageLayout.Launcher)
             throw new IOException("不支持此方向的目录布局变更；未替换现有程序或数据。");
         var oldPaths = previous.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var file in incoming.Files)

@@ -157,7 +157,7 @@ internal static class Program
             // The start time is checked as well as the id because process ids are reused. The main
             // module path must be the program file that the current manifest places under the
             // install directory.
-            if (process.HasExited || new DateTime(process.StartTime.ToUniversalTime().Ticks, DateTimeKind.Utc).Ticks != request.ParentStartTimeUtcTicks ||
+            if (process.HasExited || process.StartTime.ToUniversalTime().Ticks != request.ParentStartTimeUtcTicks ||
                 !string.Equals(process.MainModule?.FileName, executable, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("旧程序身份不匹配。");
             return process;
         }

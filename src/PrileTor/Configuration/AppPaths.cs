@@ -15,7 +15,7 @@ public static class AppPaths
 
     /// <summary>Public product launcher stedfastly resolved from the fixed installation root.</summary>
     public static string LauncherPath =>
-        Path.Combine(InstallRoot, File.Exists(Path.Combine(InstallRoot, "如影随形背单词.exe")) ? "如影随形背单词.exe" : "PrileTor.exe");
+        Path.Combine(InstallRoot, File.Exists(Path.Combine(InstallRoot, InstallationLayout.LauncherName)) ? InstallationLayout.LauncherName : "PrileTor.exe");
 
     /// <summary>State subdirectory used for writable WebViews/temporary host files.</summary>
     public static string StateDirectory => Path.Combine(InstallRoot, "State");

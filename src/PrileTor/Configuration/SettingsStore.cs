@@ -70,23 +70,23 @@ public sealed class SettingsStore
             Settings = settings,
             RequiresExplicitLogin = gateValue,
             LoginRecoveryAllowed = recovery.ValueKind == JsonValueKind.True,
-            FloatingWindowEnabled = F("floating_window_enabled", true),
-            Paused = F("paused", false),
-            FontFamily = F("font_family", "Segoe UI", value =>
+            FloatingWindowEnabled = ReadField("floating_window_enabled", true),
+            Paused = ReadField("paused", false),
+            FontFamily = ReadField("font_family", "Segoe UI", value =>
             {
                 try { FloatingSettingsPatch.ValidateFont(value); return true; }
                 catch (JsonException) { return false; }
             }),
             FixedWindow = Placement("fixed_window"),
             FollowWindow = Placement("follow_window"),
-            ExpandedWidth = F("expanded_width", 360.0,
+            ExpandedWidth = ReadField("expanded_width", 360.0,
                 value => double.IsFinite(value) && value is >= 176.0 and <= 16000.0),
-            ExpandedHeight = F("expanded_height", 260.0,
+            ExpandedHeight = ReadField("expanded_height", 260.0,
                 value => double.IsFinite(value) && value is >= 112.0 and <= 16000.0)
         };
 
         // A damaged optional element must not reset hold, capture, pronunciation or updates.
-        T F<T>(string name, T fallback, Func<T, bool>? valid = null)
+        T ReadField<T>(string name, T fallback, Func<T, bool>? valid = null)
         {
             // A missing field, null, a deserialization error or a failed check all yield the
             // fallback.
@@ -102,7 +102,7 @@ public sealed class SettingsStore
                 !element.TryGetProperty("x", out JsonElement x) || x.ValueKind != JsonValueKind.Number || !x.TryGetInt32(out int _) ||
                 !element.TryGetProperty("y", out JsonElement y) || y.ValueKind != JsonValueKind.Number || !y.TryGetInt32(out int _))
                 return null;
-            return F<WindowPlacement?>(name, null);
+            return ReadField<WindowPlacement?>(name, null);
         }
     }
 

@@ -80,7 +80,7 @@ internal static class PackageSafety
         if (manifest.Layout != 1) throw new InvalidDataException("不支持的程序目录布局。");
         // Each required program file must be listed as a file. A name that appears only as a
         // parent directory is rejected.
-        foreach (var required in Required.Select(path => "app/" + path).Concat(["如影随形背单词.exe", "app/priletor-program.txt"])) if (!paths.TryGetValue(required, out var seen) || seen) throw new InvalidDataException("程序包不完整。");
+        foreach (var required in Required.Select(path => "app/" + path).Concat([InstallationLayout.LauncherName, "app/priletor-program.txt"])) if (!paths.TryGetValue(required, out var isDirectory) || isDirectory) throw new InvalidDataException("程序包不完整。");
         return manifest;
     }
 
@@ -183,7 +183,7 @@ internal static class PackageSafety
         var manifest = ReadManifest(stage, version);
         var prefix = ProgramPrefix(manifest);
         InstallationLayout.ValidateRoot(stage);
-        foreach (var relative in new[] { "PrileTor.exe", "PrileTor.dll", "Updater/PrileTor.Updater.exe", "Updater/PrileTor.Updater.dll" }.Select(path => prefix + path).Concat(["如影随形背单词.exe"]))
+        foreach (var relative in new[] { "PrileTor.exe", "PrileTor.dll", "Updater/PrileTor.Updater.exe", "Updater/PrileTor.Updater.dll" }.Select(path => prefix + path).Concat([InstallationLayout.LauncherName]))
         {
             var path = Under(stage, relative);
             if (System.Diagnostics.FileVersionInfo.GetVersionInfo(path).ProductVersion != version) throw new InvalidDataException("程序版本与指定目标不符。");
@@ -204,7 +204,7 @@ internal static class PackageSafety
 
     internal static string ProgramPrefix(ProgramManifest manifest) => "app/";
 
-    internal static string EntryPoint(ProgramManifest manifest) => "如影随形背单词.exe";
+    internal static string EntryPoint(ProgramManifest manifest) => InstallationLayout.LauncherName;
 
     internal static void ValidateDestinations(string install, ProgramManifest previous, ProgramManifest incoming)
     {
