@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 namespace WELVORO.Windows.Models;
 internal sealed record WelvoroBatch(JsonElement Response, int? CurrentIndex = null, int DisplayCount = 0, long ProgressSequence = 0, WelvoroProgress PendingProgress = null) {
- [JsonIgnore] public bool IsIndependent { get => Wire.OptionalText(Response, "business_mode") == "client_independent"; }
+ [JsonIgnore] public bool IsIndependent { get => Wire.OptionalText(Response, "business_mode") == Configuration.ClientEnvironment.BusinessMode; }
  [JsonIgnore] public bool IsLocalDemo { get => IsIndependent && Wire.Get(Response, "local_demo").ValueKind == JsonValueKind.True; }
  [JsonIgnore] public long Revision { get => Wire.Number(Response, "selection_revision"); }
  [JsonIgnore] public string RequestId { get => Wire.Text(Response, "request_id"); }

@@ -177,7 +177,7 @@ internal sealed class AppRuntime : IDisposable
         var installer = new ClientUpdateInstaller(PrepareUpdateExit, CancelUpdateExit, exit);
         Updates = new ClientUpdateCoordinator(
             ClientEnvironment.Version,
-            () => _feed.UpdateIdentityEpoch,
+            () => _feed.IdentityEpoch,
             _feed.CheckClientUpdate,
             installer.Install,
             new ClientUpdateStateStore(Path.Combine(AppPaths.StateDirectory, "update-preferences.json")));
@@ -333,7 +333,7 @@ internal sealed class AppRuntime : IDisposable
 
             try
             {
-                capture = new TextCapture(text, time, _feed.UpdateIdentityEpoch);
+                capture = new TextCapture(text, time, _feed.IdentityEpoch);
             }
             catch (JsonException error)
             {
@@ -345,7 +345,7 @@ internal sealed class AppRuntime : IDisposable
             // The loop stops when the signed-in identity changes, so text captured for one account
             // is never sent or opened for another.
             while (!_disposed && !UpdateExitPending && !pending.IsCancellationRequested
-                && capture.Epoch == _feed.UpdateIdentityEpoch)
+                && capture.Epoch == _feed.IdentityEpoch)
             {
                 try
                 {
@@ -354,7 +354,7 @@ internal sealed class AppRuntime : IDisposable
                     itemId ??= await _feed.CollectText(capture, pending.Token);
                     // The identity and cancellation are checked again after the await, because
                     // either may have changed while the request was running.
-                    if (capture.Epoch != _feed.UpdateIdentityEpoch || pending.IsCancellationRequested)
+                    if (capture.Epoch != _feed.IdentityEpoch || pending.IsCancellationRequested)
                     {
                         return;
                     }
@@ -370,7 +370,7 @@ internal sealed class AppRuntime : IDisposable
                 }
                 catch (Exception error) when (IsExpectedError(error) || error is System.ComponentModel.Win32Exception)
                 {
-                    if (capture.Epoch != _feed.UpdateIdentityEpoch || pending.IsCancellationRequested)
+                    if (capture.Epoch != _feed.IdentityEpoch || pending.IsCancellationRequested)
                     {
                         return;
                     }
@@ -1014,7 +1014,7 @@ internal sealed class AppRuntime : IDisposable
         // it saves the final state, so neither can interleave the other's saves.
         await _settingsChanges.WaitAsync();
         var original = State;
-        var identity = _feed.UpdateIdentityEpoch;
+        var identity = _feed.IdentityEpoch;
         var shortcutsChanged = false;
         try
         {
@@ -1051,7 +1051,7 @@ internal sealed class AppRuntime : IDisposable
                     throw new OperationCanceledException();
                 }
                 // A different signed-in account replaces the complete local settings/window snapshot.
-                if (identity != _feed.UpdateIdentityEpoch)
+                if (identity != _feed.IdentityEpoch)
                 {
                     await SaveCurrentPreferences();
                     // The save above already wrote the candidate built for the old identity, so

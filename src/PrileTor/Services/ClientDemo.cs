@@ -29,7 +29,7 @@ internal static class ClientDemo
         var response = JsonSerializer.SerializeToElement(new
         {
             schema_version = 2,
-            business_mode = "client_independent",
+            business_mode = Configuration.ClientEnvironment.BusinessMode,
             local_demo = true,
             selection_revision = 3,
             request_id = "client-demo",
@@ -73,7 +73,7 @@ internal static class ClientDemo
     public static JsonElement Home(bool hasCredential) => JsonSerializer.SerializeToElement(new
     {
         schema_version = 1,
-        business_mode = "client_independent",
+        business_mode = Configuration.ClientEnvironment.BusinessMode,
         local_demo = true,
         account = new { signed_in = hasCredential },
         selection = new { title = Title, word_count = Words.Length },

@@ -91,7 +91,7 @@ internal sealed class LearningFeed : IDisposable
         && _state?.PendingCredential is null;
 
     public object RecentPlayback() => CanReadRecentPlayback ? _recentPlayback.Payload : new RecentPlaybackHistory().Payload;
-    internal string UpdateIdentityEpoch => $"{_identityGeneration}:{_state?.SessionId}:{HasCredential}:{RequiresExplicitLogin}";
+    internal string IdentityEpoch => $"{_identityGeneration}:{_state?.SessionId}:{HasCredential}:{RequiresExplicitLogin}";
 
     internal Task<Updates.UpdateOffer?> CheckClientUpdate(string version, CancellationToken cancellation) =>
         _api.CheckUpdate(version, HasCredential && !RequiresExplicitLogin ? _state.Credential : null, cancellation);
@@ -102,14 +102,13 @@ internal sealed class LearningFeed : IDisposable
     /// </summary>
     internal async Task<string> CollectText(TextCapture capture, CancellationToken cancellation)
     {
-        if (_updateExitPending || capture.Epoch != UpdateIdentityEpoch || !HasCredential) throw new OperationCanceledException();
+        if (_updateExitPending || capture.Epoch != IdentityEpoch || !HasCredential) throw new OperationCanceledException();
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, cancellation);
         var device = _state.DeviceId;
-        var credential = _state.Credential;
-        var ticket = await _api.Ticket(device, "index", credential, stop.Token);
-        if (capture.Epoch != UpdateIdentityEpoch || _updateExitPending) throw new OperationCanceledException();
+        var ticket = await _api.Ticket(device, "index", _state.Credential, stop.Token);
+        if (capture.Epoch != IdentityEpoch || _updateExitPending) throw new OperationCanceledException();
         var response = await _api.CollectText(capture, device, Wire.Text(ticket, "ticket"), stop.Token);
-        if (capture.Epoch != UpdateIdentityEpoch || _updateExitPending) throw new OperationCanceledException();
+        if (capture.Epoch != IdentityEpoch || _updateExitPending) throw new OperationCanceledException();
         var itemId = Wire.Text(Wire.Get(response, "item"), "item_id");
         if (!Wire.Id(itemId)) throw Wire.Invalid();
         return itemId;
@@ -297,11 +296,11 @@ internal sealed class LearningFeed : IDisposable
                 loaded = loaded with { Batch = null };
                 _save(loaded);
             }
-            return (loaded, Prepare(loaded));
+            return (loaded, prepared: Prepare(loaded));
         });
         _stop.Token.ThrowIfCancellationRequested();
         _state = value.loaded;
-        ApplyPrepared(value.Item2);
+        ApplyPrepared(value.prepared);
         // The flag is ORed in so that a sign-out already requested in memory is never undone by
         // the stored value.
         RequiresExplicitLogin |= _state.RequiresExplicitLogin;
@@ -784,11 +783,11 @@ internal sealed class LearningFeed : IDisposable
     /// </summary>
     public async Task<JsonElement> SaveFloatingSettings(JsonElement payload)
     {
-        var identity = UpdateIdentityEpoch;
+        var identity = IdentityEpoch;
         await _settingsRequests.WaitAsync(_stop.Token);
         try
         {
-            if (identity != UpdateIdentityEpoch) throw new OperationCanceledException();
+            if (identity != IdentityEpoch) throw new OperationCanceledException();
             return await Query((credential, ct) => _api.SaveFloatingSettings(payload, credential, ct), response => response);
         }
         finally { _settingsRequests.Release(); }

@@ -27,15 +27,15 @@ internal sealed class PrileTorApiClient : IDisposable
         };
     }
     public Task<JsonElement> Anonymous(string device, string? candidate, CancellationToken ct) =>
-        Send("desktop/anonymous-session", null, new { device_install_id = device, credential_candidate_id = candidate, computer_name = Environment.MachineName, os_version = Environment.OSVersion.VersionString, app_version = ClientEnvironment.Version, update_channel = "stable" }, ct);
+        Send("desktop/anonymous-session", null, new { device_install_id = device, credential_candidate_id = candidate, computer_name = Environment.MachineName, os_version = Environment.OSVersion.VersionString, app_version = ClientEnvironment.Version, update_channel = ClientEnvironment.Channel }, ct);
     public async Task<JsonElement> Register(string device, string credential, CancellationToken ct)
     {
-        var value = await Send("desktop/register-device", credential, new { device_install_id = device, computer_name = Environment.MachineName, os_version = Environment.OSVersion.VersionString, app_version = ClientEnvironment.Version, business_mode = "client_independent" }, ct);
+        var value = await Send("desktop/register-device", credential, new { device_install_id = device, computer_name = Environment.MachineName, os_version = Environment.OSVersion.VersionString, app_version = ClientEnvironment.Version, business_mode = ClientEnvironment.BusinessMode }, ct);
         if (value.ValueKind != JsonValueKind.Object) throw Wire.Invalid();
         return value;
     }
     public Task<JsonElement> Authenticate(string code, string credential, string? candidate, CancellationToken ct) =>
-        Send("desktop/auth-callback", credential, new { code, credential_candidate_id = candidate, business_mode = "client_independent" }, ct);
+        Send("desktop/auth-callback", credential, new { code, credential_candidate_id = candidate, business_mode = ClientEnvironment.BusinessMode }, ct);
     public Task<JsonElement> LocalAuthCode(string credential, CancellationToken ct) =>
         throw new InvalidOperationException("正式版本不提供开发账号登录。");
     public Task<JsonElement> Logout(string device, string credential, CancellationToken ct) =>
@@ -49,7 +49,7 @@ internal sealed class PrileTorApiClient : IDisposable
     /// same query always yields the same URL.
     /// </summary>
     public Task<JsonElement> SettingsConsole(IReadOnlyDictionary<string, string> query, string credential, CancellationToken ct) =>
-        Send($"desktop/v2/settings-console?{string.Join("&", query.Where(p => p.Key != "business_mode").Append(new("business_mode", "client_independent")).OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => $"{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value)}"))}", credential, null, ct);
+        Send($"desktop/v2/settings-console?{string.Join("&", query.Where(p => p.Key != "business_mode").Append(new("business_mode", ClientEnvironment.BusinessMode)).OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => $"{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value)}"))}", credential, null, ct);
     public Task<JsonElement> SaveFloatingSettings(JsonElement payload, string credential, CancellationToken ct) =>
         Send("desktop/floating-settings", credential, payload, ct);
     public Task<JsonElement> Ticket(string device, string target, string credential, CancellationToken ct) =>
@@ -130,10 +130,10 @@ internal sealed class PrileTorApiClient : IDisposable
                 }
                 if (!response.IsSuccessStatusCode || status is < 200 or > 299 || Wire.Get(root, "ok").ValueKind == JsonValueKind.False)
                 {
-                    var data0 = Wire.Get(root, "data");
+                    var errorData = Wire.Get(root, "data");
                     // The error code is the first string found, in this order: top-level code,
                     // then error_code, then the same two inside data, then data.reason_code.
-                    var code = new[] { Wire.Get(root, "code"), Wire.Get(root, "error_code"), Wire.Get(data0, "code"), Wire.Get(data0, "error_code"), Wire.Get(data0, "reason_code") }.FirstOrDefault(v => v.ValueKind == JsonValueKind.String);
+                    var code = new[] { Wire.Get(root, "code"), Wire.Get(root, "error_code"), Wire.Get(errorData, "code"), Wire.Get(errorData, "error_code"), Wire.Get(errorData, "reason_code") }.FirstOrDefault(v => v.ValueKind == JsonValueKind.String);
                     throw new ApiException(status, code.ValueKind == JsonValueKind.String ? code.GetString() : null, retryAt);
                 }
                 var data = Wire.Get(root, "data");
@@ -246,18 +246,18 @@ internal sealed class WindowsProtocolRegistrationStore : IProtocolRegistrationSt
     {
         PrepareDirectory();
         // Each backup gets a fresh GUID name, so earlier backups are never overwritten.
-        var stableRoot = Path.Combine(_directory, "priletor-before-" + Guid.NewGuid().ToString("N"));
-        using var exact = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UserKey);
-        if (exact is null)
+        var backupBase = Path.Combine(_directory, "priletor-before-" + Guid.NewGuid().ToString("N"));
+        using var existing = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UserKey);
+        if (existing is null)
         {
             // When the key is absent, a marker file records that nothing existed, so there is
             // still a record of the prior state.
-            using var marker = new FileStream(stableRoot + ".absent", FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var marker = new FileStream(backupBase + ".absent", FileMode.CreateNew, FileAccess.Write, FileShare.None);
             marker.Write("HKCU\\Software\\Classes\\priletor did not exist."u8);
             marker.Flush(flushToDisk: true);
             return;
         }
-        var temporary = stableRoot + ".tmp";
+        var temporary = backupBase + ".tmp";
         using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "reg.exe"))
         {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -280,7 +280,7 @@ internal sealed class WindowsProtocolRegistrationStore : IProtocolRegistrationSt
         // The export is flushed to disk before the rename, so a .reg name only ever points at a
         // complete file.
         using (var copied = new FileStream(temporary, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) copied.Flush(flushToDisk: true);
-        File.Move(temporary, stableRoot + ".reg");
+        File.Move(temporary, backupBase + ".reg");
     }
 
     public void Write(string command)
