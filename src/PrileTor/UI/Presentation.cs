@@ -1,249 +1,131 @@
+using WELVORO.Windows.Runtime;
+using WELVORO.Windows.Models;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
+using System.Windows.Automation;
 using System.Windows.Input;
-using WELVORO.Windows.Configuration;
-using WELVORO.Windows.Models;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using DrawingColor = System.Drawing.Color;
-using DrawingFontFamily = System.Drawing.FontFamily;
-using Forms = System.Windows.Forms;
-
+using System.Windows.Media;
+using System.Windows.Shapes;
 namespace WELVORO.Windows.UI;
-internal sealed class FixedWindow : Native.PassiveWindow
-{
-    internal const double CompactWidth = 178;
-    private readonly Border _surface; private readonly Grid _layout; private readonly StackPanel _bar; private readonly Border _dragStrip; private readonly Grid _reading;
-    private readonly ScrollViewer _scroll; private readonly ScrollBar _scrollBar; private readonly TextBlock _word, _phonetic, _meaning, _paused; private readonly DegreePie _degree; private readonly Button _previous, _pause, _next, _visibility, _speak, _lookup, _dragLookup;
-    private bool? _expanded; private string _lastContent = ""; private Point? _dragStart;
-    private LocalState? _lastState; private WordDisplay? _lastWord;
-    public FixedWindow(PlaybackActions actions)
-    {
-        _scrollBar = new ScrollBar { Orientation = Orientation.Vertical, Width = 6, HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 4, 3, 4), Visibility = Visibility.Hidden };
-        Title = "如影随形背单词悬浮窗"; ResizeExclusions.Add(_scrollBar);
-        // The root shape has no painted pixels where the system shadow begins, so its engine drag
-        // fallback cannot move the borderless window. Input remains strictly local to this window.
-        _surface = new Border { CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1), BorderBrush = Presentation.Brush("#FFFFFF", 0.16) };
-        _layout = new(); _layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); _layout.RowDefinitions.Add(new());
-        _bar = new StackPanel { Orientation = Orientation.Horizontal, Height = 32, HorizontalAlignment = HorizontalAlignment.Left };
-        _bar.Children.Add(new Border { Width = 14, Height = 28, Background = System.Windows.Media.Brushes.Transparent, Child = Presentation.DragHandle() });
-        _bar.Children.Add(Presentation.ActionButton(Presentation.WindowIcon(), "打开主界面", actions.Open));
-        _previous = Presentation.NavigationButton(true, "上一个", actions.Previous); _bar.Children.Add(_previous);
-        _pause = Presentation.ActionButton(Presentation.PlaybackIcon(false), "暂停轮换", actions.Pause); _bar.Children.Add(_pause);
-        _next = Presentation.NavigationButton(false, "下一个", actions.Next); _bar.Children.Add(_next);
-        _visibility = Presentation.ActionButton(Presentation.FollowVisibilityIcon(true), "隐藏跟随窗", actions.ToggleVisible); _bar.Children.Add(_visibility);
-        _lookup = Presentation.ActionButton(Presentation.LookupIcon(), "查询当前单词或词组", () => actions.Lookup?.Invoke());
-        _bar.Children.Add(_lookup);
-        _dragLookup = Presentation.ActionButton(Presentation.LookupIcon(), "查询当前单词或词组", () => actions.Lookup?.Invoke());
-        _dragLookup.Height = 20; _dragLookup.HorizontalAlignment = HorizontalAlignment.Right;
-        ResizeExclusions.Add(_lookup); ResizeExclusions.Add(_dragLookup);
-        var handle = Presentation.DragHandle(); handle.HorizontalAlignment = HorizontalAlignment.Left;
-        _dragStrip = new Border
-        {
-            Height = 24, Padding = new Thickness(8, 0, 4, 0), Background = System.Windows.Media.Brushes.Transparent,
-            Child = new Grid { Children = { handle, _dragLookup } }
-        };
-        _layout.Children.Add(_bar); _layout.Children.Add(_dragStrip);
-        _word = new() { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
-        _phonetic = new() { Margin = new Thickness(8,0,0,0), MaxWidth = 240, TextTrimming = TextTrimming.CharacterEllipsis };
-        _degree = new DegreePie { Margin = new Thickness(8,0,0,0), VerticalAlignment = VerticalAlignment.Center };
-        _meaning = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,8,0,0) };
-        _paused = new() { Text = "已暂停 · 可手动切换下一项", FontSize = 12, Foreground = System.Windows.Media.Brushes.Gray, Margin = new Thickness(0,8,0,0) };
-        var heading = new Grid(); for (int i=0;i<4;i++) heading.ColumnDefinitions.Add(new ColumnDefinition { Width = i == 0 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
-        heading.Children.Add(_word); Grid.SetColumn(_phonetic,1); heading.Children.Add(_phonetic); Grid.SetColumn(_degree,2); heading.Children.Add(_degree);
-        _speak = Presentation.ActionButton(Presentation.SpeakerIcon(), "系统发音", actions.Speak); Grid.SetColumn(_speak,3); heading.Children.Add(_speak);
-        var stack = new StackPanel { Margin = new Thickness(12,10,14,12) }; stack.Children.Add(heading); stack.Children.Add(_meaning); stack.Children.Add(_paused);
-        _scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, CanContentScroll = false, Content = stack };
-        _scrollBar.Template = (System.Windows.Controls.ControlTemplate)Application.Current.FindResource("WELVOROScrollBarTemplate");
-        _reading = new Grid(); _reading.Children.Add(_scroll); _reading.Children.Add(_scrollBar); Grid.SetRow(_reading, 1); _layout.Children.Add(_reading);
-        // Overlay the standard bar without changing the pixel bounds of the expanded maximum.
-        _scrollBar.ValueChanged += (_, _) => _scroll.ScrollToVerticalOffset(_scrollBar.Value);
-        _scroll.ScrollChanged += (_, _) => RefreshScrollBar();
-        _reading.MouseEnter += (_, _) => RefreshScrollBar();
-        _reading.MouseLeave += (_, _) => RefreshScrollBar();
-        _surface.Child = _layout; Content = _surface;
-        // A drag is armed only when the press lands inside the window and outside the visible
-        // overlay scroll bar, so dragging the scroll thumb never moves the window.
-        PreviewMouseLeftButtonDown += (_, e) => _dragStart = IsDragSurface(e.GetPosition(this)) ? e.GetPosition(this) : null;
-        PreviewMouseLeftButtonUp += (_, _) => _dragStart = null;
-        // A pending drag survives leaving the window only while something holds mouse capture;
-        // otherwise a later move with the button down could start a stale drag.
-        MouseLeave += (_, _) => { if (Mouse.Captured == null) _dragStart = null; };
-        PreviewMouseMove += (_, e) =>
-        {
-            if (IsManualPlacementActive) { _dragStart = null; return; }
-            if (e.LeftButton != MouseButtonState.Pressed) { _dragStart = null; return; }
-            // The window moves only after the pointer passes the system drag distance, so an
-            // ordinary click on a button still reaches the button.
-            if (_dragStart is not Point start || !PastDragThreshold(e.GetPosition(this) - start)) return;
-            // The move marks the event handled and releases capture before the window drag starts,
-            // so the pressed button does not also receive the gesture as a click.
-            _dragStart = null; e.Handled = true; Mouse.Capture(null); DragWindow();
-        };
-    }
-    public bool IsExpanded => _expanded == true;
-    internal bool IsDragSurface(Point point) =>
-        new Rect(RenderSize).Contains(point) &&
-        (!_scrollBar.IsVisible || !new Rect(_scrollBar.TranslatePoint(new Point(), this), _scrollBar.RenderSize).Contains(point));
-    internal static bool PastDragThreshold(Vector delta) =>
-        Math.Abs(delta.X) >= SystemParameters.MinimumHorizontalDragDistance ||
-        Math.Abs(delta.Y) >= SystemParameters.MinimumVerticalDragDistance;
-    public void RefreshSizeLimits()
-    {
-        // Limits are computed only for an expanded window that already has a native handle;
-        // compact mode keeps its fixed size.
-        if (Handle == IntPtr.Zero || !IsExpanded) return;
-        var bounds = Native.Win32.Bounds(Handle);
-        var work = Native.Win32.WorkArea(new Native.Win32.Point { X = bounds.Left, Y = bounds.Top });
-        // DPI is floored at 96 so the scale never drops below 1; for example 144 DPI gives 1.5,
-        // and a 1920-pixel work area allows 1280 device-independent units.
-        double scale = Math.Max(96u, Native.Win32.GetDpiForWindow(Handle)) / 96.0;
-        MaxWidth = Math.Max(MinWidth, (work.Right - work.Left) / scale);
-        MaxHeight = Math.Max(MinHeight, (work.Bottom - work.Top) / scale);
-    }
-    public void RestoreSize(LocalState state)
-    {
-        if (!IsExpanded) return;
-        Width = state.ExpandedWidth;
-        Height = state.ExpandedHeight;
-    }
-    public void Apply(LocalState state, WordDisplay word, bool canNavigate, bool canLookup = false)
-    {
-        _previous.IsEnabled = _next.IsEnabled = canNavigate; _dragLookup.IsEnabled = _lookup.IsEnabled = canLookup && !string.IsNullOrWhiteSpace(word.Word);
-        // Button enablement is set before this early return because canNavigate and canLookup are
-        // not part of the cached state and word, so they must update even when nothing else
-        // changed.
-        if (_lastState == state && _lastWord == word) return;
-        var settings = state.Settings;
-        // Each visual group is rebuilt only when its own input differs from the last applied
-        // state, so a repeated Apply with equal settings costs no brush or font allocation.
-        if (!Equals(_lastState?.FontFamily, state.FontFamily))
-            FontFamily = state.FontFamily == ".AppleSystemUIFont" ? System.Windows.SystemFonts.MessageFontFamily : new System.Windows.Media.FontFamily(state.FontFamily);
-        if (!Equals(_lastState?.Settings, settings))
-        {
-            SetTransparencyPercent(settings.FloatingWindowTransparency);
-            _degree.Visibility = ClientEnvironment.IsIndependent ? Visibility.Collapsed : Visibility.Visible;
-            _word.FontSize = settings.FontSize;
-            _word.Foreground = Presentation.Brush(settings.MeaningColor); _phonetic.FontSize = Math.Max(8, settings.FontSize - 3);
-            _phonetic.Foreground = Presentation.PhoneticBrush(settings.PhoneticColor, settings.BackgroundColor);
-            _meaning.FontSize = settings.MeaningFontSize; _meaning.Foreground = Presentation.Brush(settings.MeaningColor);
-            _surface.Background = Presentation.Brush(settings.BackgroundColor);
-            Foreground = Presentation.ControlForeground(settings.MeaningColor, settings.BackgroundColor);
-            // This cast holds only if ControlForeground returns a SolidColorBrush; the border and
-            // button tints are derived from that single color at 16% and 8% opacity.
-            var foreground = ((System.Windows.Media.SolidColorBrush)Foreground).Color;
-            _surface.BorderBrush = new System.Windows.Media.SolidColorBrush(foreground) { Opacity = 0.16 };
-            foreach (var control in _bar.Children.OfType<Button>().Append(_speak).Append(_dragLookup))
-            {
-                control.Foreground = Foreground;
-                control.Background = new System.Windows.Media.SolidColorBrush(foreground) { Opacity = 0.08 };
-            }
-        }
-        var expanded = settings.DisplayMode == "split" && state.FloatingWindowEnabled;
-        if (_expanded != expanded)
-        {
-            _dragStart = null;
-            // Switching mode resets every size bound: MaxWidth and MaxHeight return to infinity so
-            // the new Width and Height are not clamped by limits from the previous mode;
-            // RefreshSizeLimits narrows them again only while expanded.
-            _expanded = expanded; CanUserResize = expanded; ResizeMode = ResizeMode.NoResize;
-            MinWidth = CompactWidth; MinHeight = expanded ? 112 : 32;
-            MaxWidth = MaxHeight = double.PositiveInfinity;
-            Width = expanded ? state.ExpandedWidth : CompactWidth;
-            Height = expanded ? state.ExpandedHeight : 32;
-        }
-        _bar.Visibility = settings.PlaybackControlsVisible ? Visibility.Visible : Visibility.Collapsed;
-        // The drag strip replaces the hidden control bar only in expanded mode, so an expanded
-        // window with hidden controls still has a handle and a lookup button; compact mode with
-        // hidden controls shows neither.
-        _dragStrip.Visibility = !settings.PlaybackControlsVisible && expanded ? Visibility.Visible : Visibility.Collapsed;
-        _reading.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
-        if (_lastState?.Paused != state.Paused) _pause.Content = Presentation.PlaybackIcon(state.Paused);
-        _pause.ToolTip = state.Paused ? "继续轮换" : "暂停轮换";
-        if (_lastState?.FloatingWindowEnabled != state.FloatingWindowEnabled) _visibility.Content = Presentation.FollowVisibilityIcon(state.FloatingWindowEnabled);
-        var followName = state.FloatingWindowEnabled ? "隐藏跟随窗" : "显示跟随窗";
-        _visibility.ToolTip = followName;
-        System.Windows.Automation.AutomationProperties.SetName(_visibility, followName);
-        _word.Text = word.Word; _phonetic.Text = WordDisplay.BracketedPhonetic(word.Phonetic); _phonetic.Visibility = _phonetic.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-        _degree.Update(word.Degree, settings.FontSize, settings.DegreeColor);
-        _speak.Visibility = word.CanPronounce ? Visibility.Visible : Visibility.Collapsed;
-        _meaning.Text = string.IsNullOrEmpty(word.DetailText) ? "暂无正文" : word.DetailText; _paused.Visibility = state.Paused ? Visibility.Visible : Visibility.Collapsed;
-        // Scrolling resets to the top only when the word or its detail text changes, not on
-        // settings-only updates, so a reader keeps their place while colors or fonts change.
-        var content = word.Word + "\n" + word.DetailText;
-        if (_lastContent != content) { _lastContent = content; _scroll.ScrollToTop(); }
-        RefreshScrollBar();
-        _lastState = state; _lastWord = word;
-    }
-    //只有鼠标位于阅读区且内容确实可滚动时才显示外置滚动条。
-    private void RefreshScrollBar()
-    {
-        _scrollBar.Maximum = _scroll.ScrollableHeight;
-        _scrollBar.ViewportSize = _scroll.ViewportHeight;
-        _scrollBar.Value = _scroll.VerticalOffset;
-        // The threshold of 1 keeps the bar hidden when rounding leaves a fraction of a unit to
-        // scroll.
-        _scrollBar.Visibility = _reading.IsMouseOver && _scroll.ScrollableHeight > 1 ? Visibility.Visible : Visibility.Hidden;
-    }
-}
 /// <summary>
-/// Tracks one home page load; a reveal counts only once, only after navigation finished, and only
-/// for the token from the latest Begin.
+/// Starts collapsed; the close button clears the text, which collapses the card again, then raises
+/// Dismissed so the owner can react after the card is already hidden.
 /// </summary>
-internal sealed class HomePageLoading
+internal sealed class NoticeCard:Border{internal event Action? Dismissed;internal static readonly Brush Ink=new SolidColorBrush(Color.FromRgb(27,70,65));internal static readonly Brush Accent=new SolidColorBrush(Color.FromRgb(36,107,96));private readonly TextBlock _message=new(){FontSize=14,TextWrapping=TextWrapping.Wrap,Foreground=Ink,LineHeight=22,VerticalAlignment=VerticalAlignment.Center};internal NoticeCard(){Background=new SolidColorBrush(Color.FromRgb(242,248,246));BorderBrush=Accent;BorderThickness=new(1,4,1,1);CornerRadius=new(4);Padding=new(18,14,12,14);Margin=new(16,8,16,12);Visibility=Visibility.Collapsed;var wrap=new Grid();wrap.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});wrap.ColumnDefinitions.Add(new(){Width=GridLength.Auto});wrap.Children.Add(_message);var close=ActionButton("关闭",false);close.Margin=new(16,0,0,0);close.Click+=(_,_)=>{SetMessage("");Dismissed?.Invoke();};Grid.SetColumn(close,1);wrap.Children.Add(close);Child=wrap;AutomationProperties.SetLiveSetting(_message,AutomationLiveSetting.Polite);}
+/// <summary>
+/// Whitespace-only or empty text hides the card, so SetMessage("") is the way to dismiss it without
+/// raising Dismissed.
+/// </summary>
+internal void SetMessage(string message){_message.Text=message;Visibility=string.IsNullOrWhiteSpace(message)?Visibility.Collapsed:Visibility.Visible;}
+internal string Message=>_message.Text;
+/// <summary>
+/// Builds a flat button whose template binds back to Background, BorderBrush, BorderThickness and
+/// Padding, so the values set on the button still take effect after the default chrome is replaced.
+/// </summary>
+internal static Button ActionButton(string text,bool primary)
 {
-    private bool _closed = true, _navigationFinished;
-    public string Token { get; private set; } = "";
-    public bool CanReveal => !_closed && _navigationFinished;
-    /// <summary>
-    /// A fresh token invalidates measurement messages still in flight from an earlier load.
-    /// </summary>
-    public void Begin() { Token = Guid.NewGuid().ToString("N"); _navigationFinished = _closed = false; }
-    public void NavigationFinished() => _navigationFinished = true;
-    /// <summary>
-    /// Closing on success makes any further Reveal with the same token return false.
-    /// </summary>
-    public bool Reveal(string token) { if (!CanReveal || token != Token) return false; _closed = true; return true; }
-    public void Fail() => _closed = true;
-}
-internal static class HomeWindowLayout
+ var button=new Button{Content=text,MinHeight=36,MinWidth=76,Padding=new(16,7,16,7),FontSize=14,Background=primary?Accent:Brushes.White,Foreground=primary?Brushes.White:Ink,BorderBrush=new SolidColorBrush(Color.FromRgb(210,227,221)),BorderThickness=new(1),Cursor=System.Windows.Input.Cursors.Hand};
+ var factory=new FrameworkElementFactory(typeof(Border));
+ factory.SetValue(Border.CornerRadiusProperty,new CornerRadius(4));
+ factory.SetValue(Border.BackgroundProperty,new TemplateBindingExtension(Control.BackgroundProperty));
+ factory.SetValue(Border.BorderBrushProperty,new TemplateBindingExtension(Control.BorderBrushProperty));
+ factory.SetValue(Border.BorderThicknessProperty,new TemplateBindingExtension(Control.BorderThicknessProperty));
+ factory.SetValue(Border.PaddingProperty,new TemplateBindingExtension(Control.PaddingProperty));
+ var content=new FrameworkElementFactory(typeof(ContentPresenter));
+ content.SetValue(HorizontalAlignmentProperty,System.Windows.HorizontalAlignment.Center);
+ content.SetValue(VerticalAlignmentProperty,System.Windows.VerticalAlignment.Center);
+ factory.AppendChild(content);
+ var template=new ControlTemplate(typeof(Button)){VisualTree=factory};
+ // Opacity triggers stand in for hover and disabled visuals because the custom template has no
+ // other state styling; disabled at 0.45 is dimmer than hover at 0.86.
+ var hover=new Trigger{Property=UIElement.IsMouseOverProperty,Value=true};hover.Setters.Add(new Setter(UIElement.OpacityProperty,0.86));template.Triggers.Add(hover);
+ var disabled=new Trigger{Property=UIElement.IsEnabledProperty,Value=false};disabled.Setters.Add(new Setter(UIElement.OpacityProperty,0.45));template.Triggers.Add(disabled);
+ button.Template=template;
+ return button;
+}}
+internal static class Presentation
 {
-    public const double DefaultWidth = 1036, DefaultHeight = 980;
-    /// <summary>
-    /// The two nested animation frames let layout settle before the home view is measured. The
-    /// token is serialized as JSON so it lands in the script as a quoted literal.
-    /// </summary>
-    public static string MeasurementScript(string token) => "(() => {\n" +
-        "  requestAnimationFrame(() => requestAnimationFrame(() => {\n" +
-        "    const home = document.getElementById('homeView');\n" +
-        "    const shell = document.querySelector('.shell');\n" +
-        "    if (!home || home.hidden || !shell || location.hash === '#settings') return;\n" +
-        "    const height = home.getBoundingClientRect().bottom - shell.getBoundingClientRect().top + shell.scrollTop;\n" +
-        "    window.chrome.webview.postMessage({type:'rfwinInitialHomeMetrics', token:" + System.Text.Json.JsonSerializer.Serialize(token) + ",\n" +
-        "      height:Math.ceil(height), viewport:window.innerHeight,\n" +
-        "      width:Number(home.dataset.preferredWindowWidth) || window.innerWidth});\n" +
-        "  }));\n" +
-        "})();";
-    /// <summary>
-    /// Returns the current rectangle unchanged when any measurement is non-finite or non-positive,
-    /// or when the visible area is empty.
-    /// </summary>
-    public static Rect Fit(Rect current, Rect visible, double documentHeight, double viewportHeight, double? preferredWidth = null)
-    {
-        if (!double.IsFinite(documentHeight) || !double.IsFinite(viewportHeight) ||
-            documentHeight <= 0 || viewportHeight <= 0 || visible.Width <= 0 || visible.Height <= 0) return current;
-        // Window chrome is the outer height minus the web viewport; for example a 1000-unit window
-        // with a 960-unit viewport adds 40 units to the document height.
-        double chrome = Math.Max(0, current.Height - viewportHeight);
-        double height = Math.Min(visible.Height, documentHeight + chrome);
-        double storedWidth = preferredWidth is > 0 && double.IsFinite(preferredWidth.Value) ? preferredWidth.Value : current.Width;
-        // Missing caller metrics retain the window's current width.
-        double width = Math.Min(Math.Min(current.Width, storedWidth), visible.Width);
-        // Clamping X and Y with the fitted size keeps the whole window inside the visible area;
-        // this assumes width and height do not exceed it, which the Min calls above ensure.
-        return new(Math.Clamp(current.X, visible.Left, visible.Right - width),
-            Math.Clamp(current.Y, visible.Top, visible.Bottom - height), width, height);
-    }
+ /// <summary>
+ /// The brush is frozen, so callers cannot change its colour or opacity afterwards; an unparseable
+ /// hex string throws from ColorConverter.
+ /// </summary>
+ public static SolidColorBrush Brush(string hex,double opacity=1){var brush=new SolidColorBrush((Color)global::System.Windows.Media.ColorConverter.ConvertFromString(hex));brush.Opacity=opacity;brush.Freeze();return brush;}
+ public static Brush PhoneticBrush(string color,string background)
+ {
+  var text=(Color)global::System.Windows.Media.ColorConverter.ConvertFromString(color);
+  var surface=(Color)global::System.Windows.Media.ColorConverter.ConvertFromString(background);
+  // Mixes 72% text with 28% surface; for example text 0,0,0 on surface 255,255,255 gives about
+  // 71,71,71.
+  var preferred=Color.FromRgb((byte)(text.R*.72+surface.R*.28),(byte)(text.G*.72+surface.G*.28),(byte)(text.B*.72+surface.B*.28));
+  double Channel(byte value)=>value/255.0 is var c&&c<=.04045?c/12.92:Math.Pow((c+.055)/1.055,2.4);
+  double Luminance(Color c)=>.2126*Channel(c.R)+.7152*Channel(c.G)+.0722*Channel(c.B);
+  var left=Luminance(preferred);var right=Luminance(surface);
+  // The blended colour is tested against the surface but the returned brush is the original colour
+  // at 0.72 opacity; a ratio of at least 3 keeps it, otherwise white or black is chosen.
+  if((Math.Max(left,right)+.05)/(Math.Min(left,right)+.05)>=3) return Brush(color,.72);
+  // Contrast of white (luminance 1) and of black (luminance 0) against the surface; the higher one
+  // wins, and a tie goes to white.
+  var white=(1.05)/(right+.05);var black=(right+.05)/.05;
+  return white>=black?Brushes.White:Brushes.Black;
+ }
+ public static Button NavigationButton(bool previous,string help,Action action)=>ActionButton(ControlIcon(previous?"M 1,1 L 3,1 3,11 1,11 Z M 11,1 L 4,6 11,11 Z":"M 9,1 L 11,1 11,11 9,11 Z M 1,1 L 8,6 1,11 Z",true),help,action);
+ public static FrameworkElement PlaybackIcon(bool paused)=>ControlIcon(paused?"M 3,1 L 13,8 3,15 Z":"M 3,2 L 6,2 6,14 3,14 Z M 10,2 L 13,2 13,14 10,14 Z",true);
+ public static FrameworkElement WindowIcon()=>ControlIcon("M 2,2 L 14,2 14,14 2,14 Z M 2,6 L 14,6 M 5,6 L 5,14");
+ public static FrameworkElement LookupIcon()=>ControlIcon("M 11,6 A 5,5 0 1 1 1,6 A 5,5 0 1 1 11,6 M 10,10 L 15,15");
+ public static FrameworkElement SpeakerIcon()=>ControlIcon("M 2,6 L 5,6 9,2 9,14 5,10 2,10 Z M 12,5 C 14,7 14,9 12,11 M 14,2 C 18,5 18,11 14,14");
+ public static FrameworkElement DragHandle()
+ {
+  var marks=ControlIcon("M 1,1 A 1,1 0 1 0 3,1 A 1,1 0 1 0 1,1 M 5,1 A 1,1 0 1 0 7,1 A 1,1 0 1 0 5,1 M 1,5 A 1,1 0 1 0 3,5 A 1,1 0 1 0 1,5 M 5,5 A 1,1 0 1 0 7,5 A 1,1 0 1 0 5,5 M 1,9 A 1,1 0 1 0 3,9 A 1,1 0 1 0 1,9 M 5,9 A 1,1 0 1 0 7,9 A 1,1 0 1 0 5,9",true);
+  marks.Width=6;marks.Height=10;marks.Opacity=.45;return marks;
+ }
+ /// <summary>
+ /// Icons are drawn in 14 by 14 units and scaled uniformly; filled icons use no stroke, outline
+ /// icons a 1.5 round stroke.
+ /// </summary>
+ static Path ControlIcon(string data,bool filled=false)
+ {
+  var icon=new Path{Data=Geometry.Parse(data),Width=14,Height=14,Stretch=Stretch.Uniform,StrokeThickness=filled?0:1.5,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,StrokeLineJoin=PenLineJoin.Round,IsHitTestVisible=false};
+  BindIconColor(icon,filled?Path.FillProperty:Path.StrokeProperty);return icon;
+ }
+ /// <summary>
+ /// The colour comes from the nearest ancestor Control's Foreground, so an icon only gets a colour
+ /// once it is placed inside a control such as a button.
+ /// </summary>
+ static void BindIconColor(FrameworkElement icon,DependencyProperty property)
+ {
+  icon.SetBinding(property,new System.Windows.Data.Binding("Foreground"){RelativeSource=new(System.Windows.Data.RelativeSourceMode.FindAncestor,typeof(Control),1)});
+ }
+ public static Brush ControlForeground(string preferred,string background)
+ {
+  var front=(Color)global::System.Windows.Media.ColorConverter.ConvertFromString(preferred);
+  var back=(Color)global::System.Windows.Media.ColorConverter.ConvertFromString(background);
+  // Uses 0.03928 as the linear cutoff while PhoneticBrush uses 0.04045; the two differ only for
+  // very dark channel values.
+  static double Channel(byte value)=>value/255.0 is var c&&c<=.03928?c/12.92:Math.Pow((c+.055)/1.055,2.4);
+  static double Light(Color c)=>.2126*Channel(c.R)+.7152*Channel(c.G)+.0722*Channel(c.B);
+  var first=Light(front);var second=Light(back);
+  // Control text needs a ratio of at least 4.5, stricter than the 3 used for phonetic text, before
+  // the preferred colour is kept at full opacity.
+  if((Math.Max(first,second)+.05)/(Math.Min(first,second)+.05)>=4.5) return Brush(preferred);
+  var white=1.05/(second+.05);var black=(second+.05)/.05;return white>=black?Brushes.White:Brushes.Black;
+ }
+ public static FrameworkElement FollowVisibilityIcon(bool visible)
+ {
+  // 跟随窗按钮只表达“窗口显示/隐藏”，不复用播放/音效的符号。
+  var stage=new Grid{Width=16,Height=14,IsHitTestVisible=false};
+  stage.Children.Add(new Path{Data=Geometry.Parse("M 1,7 C 3.2,3.5 5.3,2 8,2 C 10.7,2 12.8,3.5 15,7 C 12.8,10.5 10.7,12 8,12 C 5.3,12 3.2,10.5 1,7 Z"),StrokeThickness=1.35,Stretch=Stretch.Fill});
+  stage.Children.Add(new Ellipse{Width=4,Height=4,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=System.Windows.VerticalAlignment.Center});
+  if(!visible) stage.Children.Add(new Path{Data=Geometry.Parse("M 2,1 L 14,13"),StrokeThickness=1.7,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round,Stretch=Stretch.Fill});
+  // The pupil is filled while the eye outline and slash are stroked, all following the ancestor
+  // control's Foreground.
+  foreach(var child in stage.Children.OfType<Shape>())BindIconColor(child,child is Ellipse?Path.FillProperty:Path.StrokeProperty);
+  return stage;
+ }
+ public static Button ActionButton(object label,string help,Action action)
+ {
+  // Looks up the style from application resources, so it throws if no application or no such
+  // resource exists; buttons are not focusable, so clicks do not take keyboard focus.
+  var button=new Button{Content=label,ToolTip=help,MinWidth=24,Height=26,Padding=new(3,0,3,0),Margin=new(1),Style=(Style)System.Windows.Application.Current.FindResource("WELVOROPlaybackButtonStyle"),Foreground=Brushes.White,Background=Brush("#FFFFFF",.08),BorderThickness=new(0),Focusable=false};
+  button.SetValue(AutomationProperties.NameProperty,help);button.Click+=(_,_)=>action();return button;
+ }
 }
