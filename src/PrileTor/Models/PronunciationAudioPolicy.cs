@@ -48,7 +48,7 @@ internal static class PronunciationAudioPolicy
         var kind = response.Content.Headers.ContentType?.MediaType;
         // BUSINESS RULE: public playback accepts only bounded audio payloads.
         return status is >= 200 and <= 299 && Parse(response.RequestMessage?.RequestUri?.AbsoluteUri) is not null
-            && response.Content.Headers.ContentLength is null or <= 2_097_152
+            && response.Content.Headers.ContentLength is null or <= MaximumBytes
             && (kind?.StartsWith("audio/", StringComparison.OrdinalIgnoreCase) ?? false);
     }
 

@@ -45,8 +45,8 @@ internal sealed class HotKeyService : IDisposable
         var ok = true;
         // Fixed ids 1 and 3 use Ctrl+Alt with auto-repeat suppressed; failures are combined so one
         // failed key does not stop the others from registering.
-        ok &= Register(1, ControlAlt | NoRepeat, (uint)'H', _visible);
-        ok &= Register(3, ControlAlt | NoRepeat, (uint)'P', _pause);
+        ok &= Register(1, ControlAlt | NoRepeat, 'H', _visible);
+        ok &= Register(3, ControlAlt | NoRepeat, 'P', _pause);
         ok &= RegisterCustom(2, settings.FollowToggleShortcut, _follow);
         ok &= RegisterCustom(4, settings.HideAllShortcut, _allWindows);
         ok &= RegisterCustom(5, settings.HideFollowShortcut, _visible);

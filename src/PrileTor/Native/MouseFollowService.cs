@@ -121,7 +121,7 @@ internal sealed class MouseFollowService : IDisposable
     {
         // Only mouse-move messages with a non-negative code are processed; the call is always
         // passed on to the next hook.
-        if (code >= 0 && message.ToInt64() == 0x0200 && _requested && !_disposed)
+        if (code >= 0 && message.ToInt64() == QuickCapture.CaptureNative.WM_MOUSEMOVE && _requested && !_disposed)
         {
             var point = Marshal.PtrToStructure<Win32.Point>(data);
             QueuePosition(point);

@@ -101,7 +101,7 @@ internal sealed class PronunciationSpeechService : ISystemSpeechService, IDispos
         var pending = _pending;
         _pending = null;
         pending?.Cancel();
-        CloseRemoteCore();
+        ClosePlayerCore();
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ internal sealed class PronunciationSpeechService : ISystemSpeechService, IDispos
             var read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
             if (read == 0) break;
             // Caps the embedded audio at 2 MiB.
-            if (destination.Length + read > 2 * 1024 * 1024) throw new InvalidDataException("体验发音资源过大。");
+            if (destination.Length + read > PronunciationAudioPolicy.MaximumBytes) throw new InvalidDataException("体验发音资源过大。");
             await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
         }
         if (destination.Length == 0) throw new InvalidDataException("体验发音资源为空。");
@@ -191,13 +191,13 @@ internal sealed class PronunciationSpeechService : ISystemSpeechService, IDispos
         {
             if (!IsCurrentPlayer(generation, player)) return;
             try { player.Play(); }
-            catch (Exception error) when (Recoverable(error)) { CloseRemoteCore(); }
+            catch (Exception error) when (Recoverable(error)) { ClosePlayerCore(); }
         };
-        player.MediaEnded += (_, _) => { if (IsCurrentPlayer(generation, player)) CloseRemoteCore(); };
-        player.MediaFailed += (_, _) => { if (IsCurrentPlayer(generation, player)) CloseRemoteCore(); };
+        player.MediaEnded += (_, _) => { if (IsCurrentPlayer(generation, player)) ClosePlayerCore(); };
+        player.MediaFailed += (_, _) => { if (IsCurrentPlayer(generation, player)) ClosePlayerCore(); };
         // Play starts from MediaOpened, since MediaPlayer opens asynchronously.
         try { player.Open(new Uri(Path.GetFullPath(path), UriKind.Absolute)); }
-        catch (Exception error) when (Recoverable(error)) { CloseRemoteCore(); }
+        catch (Exception error) when (Recoverable(error)) { ClosePlayerCore(); }
     }
 
     private bool IsCurrent(long generation, CancellationToken cancellationToken) =>
@@ -216,7 +216,7 @@ internal sealed class PronunciationSpeechService : ISystemSpeechService, IDispos
     /// Must run on the audio thread. The file is deleted on the thread pool after Close so the
     /// player has released it.
     /// </summary>
-    private void CloseRemoteCore()
+    private void ClosePlayerCore()
     {
         var player = _player;
         _player = null;
@@ -229,7 +229,7 @@ internal sealed class PronunciationSpeechService : ISystemSpeechService, IDispos
 
     private static async Task WriteTransient(string path, byte[] data, CancellationToken cancellationToken)
     {
-        if (data.Length is <= 0 or > 2 * 1024 * 1024) throw new InvalidDataException("发音内容大小无效。");
+        if (data.Length is <= 0 or > PronunciationAudioPolicy.MaximumBytes) throw new InvalidDataException("发音内容大小无效。");
         // CreateNew fails rather than overwrite an existing file.
         await using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         await stream.WriteAsync(data, cancellationToken).ConfigureAwait(false);

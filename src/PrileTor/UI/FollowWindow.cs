@@ -114,8 +114,7 @@ internal sealed class FollowWindow : WELVORO.Windows.Native.PassiveWindow
             _phonetic.FontSize = Math.Max(8, settings.FontSize - 3);
             _phonetic.Foreground = Presentation.PhoneticBrush(settings.PhoneticColor, settings.BackgroundColor);
             _inline.FontSize = _meaning.FontSize = settings.MeaningFontSize;
-            System.Windows.Media.Brush meaningBrush = Presentation.Brush(settings.MeaningColor);
-            _inline.Foreground = _meaning.Foreground = meaningBrush;
+            _inline.Foreground = _meaning.Foreground = Presentation.Brush(settings.MeaningColor);
             // In single mode the inline meaning column takes the remaining width, so it is the
             // part that gets trimmed.
             _text.ColumnDefinitions[2].Width = settings.DisplayMode == "single"

@@ -59,13 +59,13 @@ internal static class Presentation
   var preferred=Color.FromRgb((byte)(text.R*.72+surface.R*.28),(byte)(text.G*.72+surface.G*.28),(byte)(text.B*.72+surface.B*.28));
   double Channel(byte value)=>value/255.0 is var c&&c<=.04045?c/12.92:Math.Pow((c+.055)/1.055,2.4);
   double Luminance(Color c)=>.2126*Channel(c.R)+.7152*Channel(c.G)+.0722*Channel(c.B);
-  var left=Luminance(preferred);var right=Luminance(surface);
+  var preferredLuminance=Luminance(preferred);var surfaceLuminance=Luminance(surface);
   // The blended colour is tested against the surface but the returned brush is the original colour
   // at 0.72 opacity; a ratio of at least 3 keeps it, otherwise white or black is chosen.
-  if((Math.Max(left,right)+.05)/(Math.Min(left,right)+.05)>=3) return Brush(color,.72);
+  if((Math.Max(preferredLuminance,surfaceLuminance)+.05)/(Math.Min(preferredLuminance,surfaceLuminance)+.05)>=3) return Brush(color,.72);
   // Contrast of white (luminance 1) and of black (luminance 0) against the surface; the higher one
   // wins, and a tie goes to white.
-  var white=(1.05)/(right+.05);var black=(right+.05)/.05;
+  var white=(1.05)/(surfaceLuminance+.05);var black=(surfaceLuminance+.05)/.05;
   return white>=black?Brushes.White:Brushes.Black;
  }
  public static Button NavigationButton(bool previous,string help,Action action)=>ActionButton(ControlIcon(previous?"M 1,1 L 3,1 3,11 1,11 Z M 11,1 L 4,6 11,11 Z":"M 9,1 L 11,1 11,11 9,11 Z M 1,1 L 8,6 1,11 Z",true),help,action);
@@ -102,12 +102,12 @@ internal static class Presentation
   // Uses 0.03928 as the linear cutoff while PhoneticBrush uses 0.04045; the two differ only for
   // very dark channel values.
   static double Channel(byte value)=>value/255.0 is var c&&c<=.03928?c/12.92:Math.Pow((c+.055)/1.055,2.4);
-  static double Light(Color c)=>.2126*Channel(c.R)+.7152*Channel(c.G)+.0722*Channel(c.B);
-  var first=Light(front);var second=Light(back);
+  static double Luminance(Color c)=>.2126*Channel(c.R)+.7152*Channel(c.G)+.0722*Channel(c.B);
+  var preferredLuminance=Luminance(front);var backgroundLuminance=Luminance(back);
   // Control text needs a ratio of at least 4.5, stricter than the 3 used for phonetic text, before
   // the preferred colour is kept at full opacity.
-  if((Math.Max(first,second)+.05)/(Math.Min(first,second)+.05)>=4.5) return Brush(preferred);
-  var white=1.05/(second+.05);var black=(second+.05)/.05;return white>=black?Brushes.White:Brushes.Black;
+  if((Math.Max(preferredLuminance,backgroundLuminance)+.05)/(Math.Min(preferredLuminance,backgroundLuminance)+.05)>=4.5) return Brush(preferred);
+  var white=1.05/(backgroundLuminance+.05);var black=(backgroundLuminance+.05)/.05;return white>=black?Brushes.White:Brushes.Black;
  }
  public static FrameworkElement FollowVisibilityIcon(bool visible)
  {

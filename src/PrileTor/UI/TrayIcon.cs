@@ -1,12 +1,12 @@
 using System.Windows;
 using System.Windows.Forms;
 using WELVORO.Windows.Runtime;
-using D=System.Drawing;
+using Drawing=System.Drawing;
 namespace WELVORO.Windows.UI;
 internal sealed class TrayIcon:IDisposable
 {
  private readonly NotifyIcon _icon;
- private readonly D.Icon _brandIcon;
+ private readonly Drawing.Icon _brandIcon;
  private readonly ContextMenuStrip _menu=new();
  private readonly ToolStripMenuItem _visible;
  private readonly ToolStripMenuItem _pause;
@@ -17,8 +17,8 @@ internal sealed class TrayIcon:IDisposable
   // The icon is cloned before the stream and temporary icon are disposed, so the kept copy does
   // not depend on the stream.
   using(var stream=System.Windows.Application.GetResourceStream(new System.Uri("pack://application:,,,/PrileTor;component/Resources/Brand/App.ico")).Stream)
-  using(var brand=new D.Icon(stream))
-  _brandIcon=(D.Icon)brand.Clone();
+  using(var brand=new Drawing.Icon(stream))
+  _brandIcon=(Drawing.Icon)brand.Clone();
   _menu.Items.Add("打开主界面",null,(_,_)=>open());
   _visible=new ToolStripMenuItem("隐藏跟随窗",null,(_,_)=>runtime.ToggleVisible());
   _pause=new ToolStripMenuItem("暂停轮换",null,(_,_)=>runtime.TogglePause());
