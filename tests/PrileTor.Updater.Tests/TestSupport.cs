@@ -31,7 +31,7 @@ static class Pkg
     public static string Hash(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
     public static ProgramManifest Manifest(IDictionary<string, byte[]> files, string version = Version) =>
-        new(version, files.Select(file => new ProgramFile(file.Key, file.Value.Length, Hash(file.Value))).ToArray(), 1);
+        new(version, files.Select(file => new ProgramFile(file.Key, file.Value.Length, Hash(file.Value))).ToArray(), PackageLayout.Launcher);
 
     public static byte[] Json(ProgramManifest manifest) => JsonSerializer.SerializeToUtf8Bytes(manifest, UpdateInstallRequest.JsonOptions);
 

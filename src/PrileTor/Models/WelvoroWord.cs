@@ -76,19 +76,19 @@ internal static class WelvoroWord
         return string.IsNullOrWhiteSpace(body) ? null : body;
     }
 
-    private static void ValidateWordPayload(JsonElement p, string title)
+    private static void ValidateWordPayload(JsonElement payload, string title)
     {
-        Wire.Keys(p, ["schema_version", "entry_type", "lemma", "definition", "pronunciations", "forms", "resources"],
+        Wire.Keys(payload, ["schema_version", "entry_type", "lemma", "definition", "pronunciations", "forms", "resources"],
             ["b_format", "b_document", "senses", "source", "compact"]);
         // The lemma must equal the item title after trimming, and that title must be non-empty.
-        if (Wire.Number(p, "schema_version") != 2 || Wire.Text(p, "entry_type").Trim() is not ("word" or "phrase") ||
-            Wire.Text(p, "lemma").Trim() != title.Trim() || title.Trim().Length == 0) throw Wire.Invalid();
-        Wire.Text(p, "definition");
-        Wire.Array(Wire.Get(p, "resources"));
-        var source = Wire.Get(p, "source");
+        if (Wire.Number(payload, "schema_version") != 2 || Wire.Text(payload, "entry_type").Trim() is not ("word" or "phrase") ||
+            Wire.Text(payload, "lemma").Trim() != title.Trim() || title.Trim().Length == 0) throw Wire.Invalid();
+        Wire.Text(payload, "definition");
+        Wire.Array(Wire.Get(payload, "resources"));
+        var source = Wire.Get(payload, "source");
         if (source.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Object)) throw Wire.Invalid();
-        var bFormat = Wire.Get(p, "b_format");
-        var bDocument = Wire.Get(p, "b_document");
+        var bFormat = Wire.Get(payload, "b_format");
+        var bDocument = Wire.Get(payload, "b_document");
         // b_format and b_document are checked together. If either one is present, both must be
         // valid.
         if (bFormat.ValueKind != JsonValueKind.Undefined || bDocument.ValueKind != JsonValueKind.Undefined)
@@ -96,13 +96,13 @@ internal static class WelvoroWord
             if (Wire.Text(bFormat).Trim() is not ("plain_text_v1" or "rich_html_v1" or "markdown_v1") ||
                 Wire.Text(bDocument).Contains('\0')) throw Wire.Invalid();
         }
-        foreach (var item in Wire.Array(Wire.Get(p, "pronunciations")))
+        foreach (var item in Wire.Array(Wire.Get(payload, "pronunciations")))
         {
             Wire.Keys(item, ["variant", "ipa", "audio_url"]);
             if (Wire.Text(item, "variant").Trim() is not ("uk" or "us" or "general")) throw Wire.Invalid();
             Wire.Text(item, "ipa"); Wire.Text(item, "audio_url");
         }
-        var senses = Wire.Get(p, "senses");
+        var senses = Wire.Get(payload, "senses");
         if (senses.ValueKind != JsonValueKind.Undefined)
         {
             foreach (var sense in Wire.Array(senses))
@@ -117,7 +117,7 @@ internal static class WelvoroWord
                 }
             }
         }
-        var forms = Wire.Get(p, "forms");
+        var forms = Wire.Get(payload, "forms");
         if (forms.ValueKind != JsonValueKind.Object) throw Wire.Invalid();
         // Every form name must be non-empty and map to a string. An empty object is accepted.
         foreach (var form in forms.EnumerateObject())

@@ -80,11 +80,11 @@ internal static class CaptureNative
     /// </summary>
     internal static void Place(Window window, Rectangle screen, bool fullScreen)
     {
-        // Flag 0x0010 keeps activation off; the extra 0x0001 keeps the current size unless full
-        // screen.
-        var flags = 0x0011u;
+        // NoActivatePosition keeps activation off; the extra NoSize keeps the current size unless
+        // full screen.
+        var flags = Native.Win32.NoSize | Native.Win32.NoActivatePosition;
         if (fullScreen)
-            flags = 0x0010u;
+            flags = Native.Win32.NoActivatePosition;
         _ = SetWindowPos(new WindowInteropHelper(window).EnsureHandle(), -1, screen.X, screen.Y, screen.Width, screen.Height, flags);
     }
 }

@@ -85,8 +85,8 @@ internal sealed class ClipboardTextCapture
     /// </summary>
     internal static bool WaitForUpdate(Func<bool> updated)
     {
-        var concrete = Stopwatch.StartNew();
-        while (concrete.ElapsedMilliseconds < CopyTimeoutMilliseconds)
+        var stopwatch = Stopwatch.StartNew();
+        while (stopwatch.ElapsedMilliseconds < CopyTimeoutMilliseconds)
         {
             if (updated())
                 return true;

@@ -202,8 +202,8 @@ internal sealed class GestureRecognizer(string sensitivity = "high", bool horizo
         var estimatedPath = 0.0;
         var signedCross = 0.0;
         var departure = 0.0;
-        var previousSample = Smooth(start);
-        var previous2 = previousSample;
+        var startSample = Smooth(start);
+        var previousSample = startSample;
         for (var index = start; index <= finish; index++)
         {
             var sample = Smooth(index);
@@ -213,18 +213,18 @@ internal sealed class GestureRecognizer(string sensitivity = "high", bool horizo
             if (scale is < 0.55 or > 1.5) return false;
             if (index > start)
             {
-                var cross = previous2.X * sample.Y - previous2.Y * sample.X;
-                var turn = Math.Atan2(cross, previous2.X * sample.X + previous2.Y * sample.Y);
+                var cross = previousSample.X * sample.Y - previousSample.Y * sample.X;
+                var turn = Math.Atan2(cross, previousSample.X * sample.X + previousSample.Y * sample.Y);
                 // A turn over 90° between samples means a spike or backtrack.
                 if (Math.Abs(turn) > Math.PI / 2) return false;
                 signedTurn += turn;
                 unsignedTurn += Math.Abs(turn);
-                var leg = (sample - previous2).Length;
+                var leg = (sample - previousSample).Length;
                 estimatedPath += leg;
                 signedCross += cross;
                 departure += Math.Pow(scale - 1, 2) * leg;
             }
-            previous2 = sample;
+            previousSample = sample;
         }
         // Total turning must be about one revolution (5.85 to 7 rad), mostly in one direction, and
         // the RMS radial deviation at most 0.22.
@@ -237,8 +237,8 @@ internal sealed class GestureRecognizer(string sensitivity = "high", bool horizo
         // about 0.32 s, compared with Duration.
         if ((_samples[finish].Time - _samples[start].Time) *
             (2 * Math.PI / Math.Abs(signedTurn)) > Duration) return false;
-        estimatedPath += (previousSample - previous2).Length;
-        signedCross += previous2.X * previousSample.Y - previous2.Y * previousSample.X;
+        estimatedPath += (startSample - previousSample).Length;
+        signedCross += previousSample.X * startSample.Y - previousSample.Y * startSample.X;
         // Isoperimetric ratio 4π·area/perimeter², where signedCross is twice the area; 1 is a
         // perfect circle and 0.86 is the threshold.
         return 2 * Math.PI * Math.Abs(signedCross) / (estimatedPath * estimatedPath) >= 0.86;

@@ -191,7 +191,7 @@ internal sealed class QuickCaptureCard : Window, IDisposable
         try
         {
             Hide();
-            SetSelection(new((string?)null), null, null);
+            SetSelection(new(null), null, null);
             Dismissed?.Invoke();
         }
         finally
@@ -278,9 +278,9 @@ internal sealed class QuickCaptureCard : Window, IDisposable
     public void Open(CaptureNative.Point point)
     {
         var handle = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
-        // Moves the window onto the target monitor first (0x11 = no size, no activate; -1 =
+        // Moves the window onto the target monitor first (no size, no activate; -1 =
         // topmost) so GetDpiForWindow reports that monitor's DPI.
-        CaptureNative.SetWindowPos(handle, new(-1), point.X, point.Y, 0, 0, 0x11);
+        CaptureNative.SetWindowPos(handle, new(-1), point.X, point.Y, 0, 0, Win32.NoSize | Win32.NoActivatePosition);
         var scale = Win32.GetDpiForWindow(handle) / 96.0;
         var area = System.Windows.Forms.Screen.FromPoint(new(point.X, point.Y)).WorkingArea;
         // Logical size converted to device pixels, for example 280 at 150% is 420.
@@ -295,9 +295,9 @@ internal sealed class QuickCaptureCard : Window, IDisposable
         CaptureNative.SetWindowPos(handle, new(-1),
             Math.Clamp(x, area.Left, Math.Max(area.Left, area.Right - width)),
             Math.Clamp(y, area.Top, Math.Max(area.Top, area.Bottom - height)),
-            width, height, 0x10);
+            width, height, Win32.NoActivatePosition);
         Show();
         Activate();
-        (_add.IsEnabled ? _add : (UIElement)_shot).Focus();
+        (_add.IsEnabled ? _add : _shot).Focus();
     }
 }
