@@ -13,7 +13,7 @@ public static class AppPaths
     /// <summary>Installation root containing the public launcher and internal program.</summary>
     public static string InstallRoot => Root.Value;
 
-    /// <summary>Public product launcher stedfastly resolved from the fixed installation root.</summary>
+    /// <summary>Public product launcher, resolved from the fixed installation root.</summary>
     public static string LauncherPath =>
         Path.Combine(InstallRoot, File.Exists(Path.Combine(InstallRoot, InstallationLayout.LauncherName)) ? InstallationLayout.LauncherName : "PrileTor.exe");
 

@@ -201,7 +201,7 @@ internal sealed class SettingsBridge
         if (_settingsSchema < 10) value.Remove("follow_degree_visible");
         if (_settingsSchema < 9) value.Remove("shake_sensitivity");
         value["schema_version"] = _settingsSchema;
-        return JsonSerializer.SerializeToElement(value, null as JsonSerializerOptions);
+        return JsonSerializer.SerializeToElement(value);
     }
 
     /// <summary>
